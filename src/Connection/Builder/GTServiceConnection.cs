@@ -1,0 +1,53 @@
+using Microsoft.AspNetCore.SignalR.Client;
+using service.Config;
+using service.Info;
+using service.Quartz;
+using service.Update;
+
+namespace service.Connection.Builder;
+
+public class GTServiceConnection : GTAbstractConnection
+{
+    protected GTServiceConnection(string endpoint)
+        : base(endpoint)
+    {
+    }
+
+    protected static void DoSyncAll()
+    {
+        GTQuartzScheduler.GetInstance().TriggerJobGroupAsync().ConfigureAwait(false);
+    }
+    
+    protected static void OnRestart(string name)
+    {
+        var comparison = StringComparison.OrdinalIgnoreCase;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+        
+        Logger.Info("restart {0}", name);
+
+        SendShutdownInfo();
+        GTUpdateManager.RestartThread();
+    }
+    
+    protected static void OnStop(string name)
+    {
+        var comparison = StringComparison.OrdinalIgnoreCase;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+
+        Logger.Info("stop {0}", name);
+        
+        SendShutdownInfo();
+        GTGlobals.DoStop(0);
+    }
+
+    private static void SendShutdownInfo()
+    {
+        var info = new GTShutdownInfo
+        {
+            ShutDownTime = DateTime.UtcNow.ToString(),
+            ErrorMessage = "Restart"
+        };
+        
+        info.SendShutdownInfo();
+    }
+}

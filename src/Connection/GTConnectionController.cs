@@ -1,0 +1,38 @@
+using System;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using service.Config;
+using service.Connection.Hubs;
+
+namespace service.Connection
+{
+	public class GTConnectionController
+	{
+        private readonly WebApplication _app;
+
+		public GTConnectionController()
+        {
+            var builder = WebApplication.CreateBuilder();
+
+            builder.Services.AddSignalR(hubOptions =>
+            {
+                hubOptions.EnableDetailedErrors = true;
+                hubOptions.MaximumReceiveMessageSize = long.MaxValue;
+                hubOptions.ClientTimeoutInterval = TimeSpan.MaxValue;
+            });
+
+            _app = builder.Build();
+            _app.MapHub<GTSatelliteHub>("/satellite");
+            _app.MapHub<GTSatInfoHub>("/satInfo");
+            _app.MapHub<GTStatusHub>("/status");
+            _app.MapHub<GTMainHub>("/main");
+
+            _app.RunAsync(GTServiceConfig.BaseUrl);
+        }
+
+        public void Stop()
+        {
+            _app.StopAsync();
+        }
+	}
+}

@@ -1,0 +1,10 @@
+namespace service.Extensions
+{
+    public static class GTExtensions
+    {
+        public static bool IsEmpty(this string str)
+        {
+            return string.IsNullOrWhiteSpace(str);
+        }
+    }
+}
