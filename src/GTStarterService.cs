@@ -1,7 +1,6 @@
 using NLog;
 using service.Config;
 using service.Connection;
-using service.Exceptions;
 using service.Extensions;
 using service.FileWatcher;
 using service.Info;
@@ -13,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Hosting;
 
 namespace service

@@ -23,7 +23,7 @@ namespace service.Config
         /// Relative to the current directory when Path.GetFullPath resolves it, so the service must
         /// start in its install folder.
         /// </summary>
-        private const string CfgFile = "conf\\gt_service_main.cfg";
+        private const string CfgFile = "conf/gt_service_main.cfg";
         /// <summary>
         /// In bits, so 32 bytes each for the salt, the IV and the derived key in Decrypt.
         /// </summary>
@@ -124,7 +124,7 @@ namespace service.Config
             // The computer-specific file is read after the main file and overrides its values.
             ConfRight = TryReadConfigFile(cfgPath);
 
-            var computerCfgPath = Path.GetFullPath($"conf\\gt_service_{ComputerName}.cfg");
+            var computerCfgPath = Path.GetFullPath($"conf/gt_service_{ComputerName}.cfg");
             if (File.Exists(computerCfgPath))
             {
                 // This replaces ConfRight, so a failed check on the main file is forgotten when

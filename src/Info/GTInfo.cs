@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using NLog;
 using service.Config;
 using service.Extensions;
-using service.Model;
 using service.Sync.Worker;
 using service.Utils;
 

@@ -8,7 +8,6 @@ using System.Timers;
 using Newtonsoft.Json;
 using NLog;
 using service.Config;
-using service.Connection.Utilities;
 using service.Enums;
 using service.Extensions;
 using service.Utils;

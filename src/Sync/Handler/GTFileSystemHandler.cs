@@ -203,7 +203,7 @@ public class GTFileSystemHandler : GTAbstractHandler
             dictionary[environment].Folders = GTFileUtil.CountFolders(new DirectoryInfo(environment));
             dictionary[environment].TotalSize = GTFileUtil.DirSize(new DirectoryInfo(environment));
             dictionary[environment].FileCount = GTFileUtil.CountFiles(new DirectoryInfo(environment));
-            dictionary[environment].GeniusToolsVersion =
+            dictionary[environment].SolriNoVersion =
                 GetEnvVersion(environment);
             dictionary[environment].ChangedFiles = 0L;
             dictionary[environment].ErrorCount = 0L;
