@@ -23,7 +23,7 @@ namespace service
         /// DirectoryName; trailing backslashes are trimmed first so GetParent does not return the
         /// folder itself.
         /// </summary>
-        public GTMetaData(string path) : this(path, GTPathType.Folder, Directory.GetParent(path.TrimEnd('\\')).FullName)
+        public GTMetaData(string path) : this(path, GTPathType.Folder, Directory.GetParent(path.TrimEnd('\\', '/')).FullName)
         { }
 
         public GTMetaData(string path, GTPathType type, string rootPath)
@@ -75,7 +75,7 @@ namespace service
                 // DirectoryName is the file's folder relative to rootPath, e.g. root C:\d and file
                 // C:\d\env\a.prt give "env". Replace removes every occurrence of rootPath, not
                 // only a leading one.
-                this.DirectoryName = Path.GetDirectoryName(FullName)?.Replace(rootPath, string.Empty).Trim('\\');
+                this.DirectoryName = Path.GetDirectoryName(FullName)?.Replace(rootPath, string.Empty).Trim('\\', '/');
                 this.LastAccessTime = fileInfo.LastAccessTime;
                 this.LastAccessTimeUtc = fileInfo.LastAccessTimeUtc;
                 this.LastWriteTime = fileInfo.LastWriteTime;
@@ -105,7 +105,7 @@ namespace service
                 this.Type = GTPathType.Folder;
                 // For a folder the relative path includes its own name, unlike files, where it is
                 // the containing folder.
-                this.DirectoryName = FullName?.Replace(rootPath, string.Empty).Trim('\\');
+                this.DirectoryName = FullName?.Replace(rootPath, string.Empty).Trim('\\', '/');
                 this.LastAccessTime = dirInfo.LastAccessTime;
                 this.LastAccessTimeUtc = dirInfo.LastAccessTimeUtc;
                 this.LastWriteTime = dirInfo.LastWriteTime;

@@ -24,7 +24,7 @@ public class GTFileEventHandler : IDisposable
     {
         // A trailing backslash is trimmed so "...\gts-service-latest\" is also recognised as the
         // service folder.
-        _isService = dir.TrimEnd('\\').EndsWith("gts-service-latest", StringComparison.OrdinalIgnoreCase);
+        _isService = dir.TrimEnd('\\', '/').EndsWith("gts-service-latest", StringComparison.OrdinalIgnoreCase);
         _workerQueue = new GTFileWorkerQueue(dir);
         Logger.Info("Starting file system watcher for {0}", dir);
         _fileSystemWatcher = new FileSystemWatcher(dir)
@@ -76,7 +76,7 @@ public class GTFileEventHandler : IDisposable
         return e.Name.StartsWith("gts_filetree_structure", StringComparison.OrdinalIgnoreCase) ||
                e.Name.StartsWith(".syncLock", StringComparison.OrdinalIgnoreCase) ||
                e.Name.StartsWith("serveronly", StringComparison.OrdinalIgnoreCase) ||
-               e.Name.StartsWith("configuration\\database\\Backup", StringComparison.OrdinalIgnoreCase) ||
+               e.Name.StartsWith(Path.Combine("configuration", "database", "Backup"), StringComparison.OrdinalIgnoreCase) ||
                e.Name.ToLower().EndsWith("Thumbs.db", StringComparison.OrdinalIgnoreCase) ||
                e.Name.ToLower().EndsWith("~tmp", StringComparison.OrdinalIgnoreCase) ||
                e.Name.ToLower().EndsWith(".lock", StringComparison.OrdinalIgnoreCase);

@@ -68,8 +68,8 @@ public abstract class GTAbstractInformation
         foreach (var share in wmiClass.GetInstances())
         {
             if (
-                string.Equals(share["Path"].ToString().TrimEnd('\\'),
-                    GTGlobals.CadDepot.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                string.Equals(share["Path"].ToString().TrimEnd('\\', '/'),
+                    GTGlobals.CadDepot.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
             {
                 return
                     $"\\\\{GTServiceConfig.ComputerName}\\{share["Name"]}";

@@ -80,6 +80,8 @@ namespace service.Sync
                     Logger.Error("No valid license found on server {0}", GTGlobals.Config["service.lic.server"]);
                     Logger.Error("Synchronization disabled!");
                     info.SendShutdownInfo();
+                    GTGlobals.EnvironmentsAtSync.Remove(environment);
+                    waitHandle.Signal();
                     return;
                 }
             }
@@ -106,7 +108,7 @@ namespace service.Sync
                 using (System.IO.File.Create(destination))
                 {
                     syncWatch.Start();
-                    _cadDepotChanged = _syncWorker.DoSync(sourceFolder, environment.TrimEnd('\\'), waitEvent, updateInfo,
+                    _cadDepotChanged = _syncWorker.DoSync(sourceFolder, environment.TrimEnd('\\', '/'), waitEvent, updateInfo,
                         _name);
                     // The worker adds one count per file to copy; this Signal releases the initial
                     // count, so Wait returns once every copy has signalled.

@@ -28,7 +28,7 @@ namespace service.FileWatcher.Queue
         public GTFileWorkerQueue(string dir)
         {
             _rootDir = dir;
-            _cadDepot = Directory.GetParent(_rootDir.Trim('\\'))?.FullName;
+            _cadDepot = Directory.GetParent(_rootDir.Trim('\\').TrimEnd('/'))?.FullName;
             SyncLockFile = Path.Combine(dir, ".syncLock");
 
             Logger.Info("Starting queue {0}", dir);
@@ -57,7 +57,7 @@ namespace service.FileWatcher.Queue
             {
                 if (!FileEventQueue.IsEmpty && FileEventQueue.TryDequeue(out var fileEvent))
                 {
-                    if (!isPushTime && pushList.Any(x => fileEvent.FullPath.Contains($"\\{x}\\")))
+                    if (!isPushTime && pushList.Any(x => fileEvent.FullPath.Replace('/', '\\').Contains($"\\{x}\\")))
                     {
                         isPushTime = true;
                     }
@@ -220,7 +220,7 @@ namespace service.FileWatcher.Queue
             try
             {
                 var basePath = e.FullPath.Replace(e.Name, string.Empty);
-                var nameList = new List<string>(e.Name.Split('\\'));
+                var nameList = new List<string>(e.Name.Split('\\', '/'));
 
                 ParseObjects(nameList, DirObjs, basePath, e.FullPath);
             }
@@ -254,8 +254,8 @@ namespace service.FileWatcher.Queue
                 }
 
                 var basePath = e.FullPath.Replace(e.Name, string.Empty);
-                var nameList = new List<string>(e.OldName.Split('\\'));
-                if (basePath.Trim('\\') == DirObjs.FullName.Trim('\\'))
+                var nameList = new List<string>(e.OldName.Split('\\', '/'));
+                if (basePath.Trim('\\', '/') == DirObjs.FullName.Trim('\\', '/'))
                 {
                     ParseObjects(nameList, DirObjs, basePath, newName);
                 }
@@ -282,7 +282,7 @@ namespace service.FileWatcher.Queue
                 {
                     Logger.Debug("Object: {0} does not exist.", nameList[0]);
                     data = root.Data.Find(x =>
-                        string.Equals(x.Name, newName.Split('\\').Last()));
+                        string.Equals(x.Name, newName.Split('\\', '/').Last()));
 
                     if (data is null)
                     {

@@ -245,11 +245,18 @@ public class GTFileSystemHandler : GTAbstractHandler
         }
 
         FileInfo fileInfo = new FileInfo(destinationFile);
-        SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-        // The rule is added to a fetched ACL copy that is never written back with
-        // SetAccessControl.
-        fileInfo.GetAccessControl().AddAccessRule(
-            new FileSystemAccessRule(sid, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
+        try
+        {
+            SecurityIdentifier sid = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+            // The rule is added to a fetched ACL copy that is never written back with
+            // SetAccessControl.
+            fileInfo.GetAccessControl().AddAccessRule(
+                new FileSystemAccessRule(sid, FileSystemRights.ReadAndExecute, AccessControlType.Allow));
+        }
+        catch (Exception e)
+        {
+            Logger.Debug(e);
+        }
     }
 
     /// <summary>
@@ -287,7 +294,7 @@ public class GTFileSystemHandler : GTAbstractHandler
     private static bool CheckSafeFolder(string folder)
     {
         return new DirectoryInfo(folder).Parent != null &&
-               !folder.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) &&
+               !(Environment.GetFolderPath(Environment.SpecialFolder.Windows) is { Length: > 0 } windows && folder.StartsWith(windows)) &&
                folder != Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) &&
                folder != Environment.GetFolderPath(Environment.SpecialFolder.UserProfile) &&
                folder != Environment.GetFolderPath(Environment.SpecialFolder.Desktop) &&

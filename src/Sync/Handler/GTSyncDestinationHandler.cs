@@ -103,7 +103,7 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
 
         Logger.Info("Found {0} new folders", list.Count());
         foreach (var text in list.Select(
-                     newFolder => Combine(GetRoot(), newFolder.TrimStart('\\'))))
+                     newFolder => Combine(GetRoot(), newFolder.TrimStart('\\', '/'))))
         {
             Logger.Info("Creating folder {0}", text);
             CreateDirectory(text);
@@ -130,7 +130,7 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
     {
         // Cuts the root prefix by length, so every FullName must begin with rootPath in the same
         // form.
-        return directories.Select(fi => fi.FullName.Substring(rootPath.Length).TrimStart('\\')).ToList();
+        return directories.Select(fi => fi.FullName.Substring(rootPath.Length).TrimStart('\\', '/')).ToList();
     }
 
     private bool SearchForDeletedFiles(IEnumerable<string> relativeSourceFiles)
@@ -146,7 +146,7 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
 
         Logger.Info("Found {0} deleted file(s)", list.Count());
         foreach (var text in
-                 list.Select(deletedFile => Combine(root, deletedFile.TrimStart('\\'))))
+                 list.Select(deletedFile => Combine(root, deletedFile.TrimStart('\\', '/'))))
         {
             Thread.Sleep(1);
             try
@@ -189,7 +189,7 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
 
         Logger.Info("Found {0} deleted folder(s)", list.Count());
         foreach (var text in list.Select(
-                     deletedFolder => Combine(GetRoot(), deletedFolder.TrimStart('\\'))))
+                     deletedFolder => Combine(GetRoot(), deletedFolder.TrimStart('\\', '/'))))
         {
             Thread.Sleep(1);
             result = true;

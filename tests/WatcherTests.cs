@@ -1,0 +1,73 @@
+using System.IO.Compression;
+using Newtonsoft.Json.Linq;
+using service.Tests.Support;
+using Xunit;
+
+namespace service.Tests;
+
+public class WatcherTests
+{
+    [Fact]
+    public void TreeIsRewrittenAfterChangesAndWhitelistedChangesPush()
+    {
+        using var main = new ServiceInstance("service.type = main\nservice.push.whitelist = sub");
+        var env = Path.Combine(main.Depot, "env1");
+        Directory.CreateDirectory(Path.Combine(env, "sub"));
+        foreach (var file in new[] { "old.txt", "sub/a.txt", "sub/gone.txt" })
+            File.WriteAllText(Path.Combine(env, file), "1");
+        main.Start();
+        var written = "Written " + Path.Combine(env, "gts_filetree_structure.zip");
+        main.WaitForLog(written);
+
+        // Renames and changes update the tree in place; creations and deletions rebuild it.
+        File.Move(Path.Combine(env, "old.txt"), Path.Combine(env, "renamed.txt"));
+        File.AppendAllText(Path.Combine(env, "sub", "a.txt"), "2345");
+        main.WaitForLog(written, 2);
+        var tree = Tree(env);
+        Assert.Equal(new[] { "renamed.txt", "sub" }, Names(tree));
+        Assert.Equal(5, (int)tree["Data"].Single(d => (string)d["Name"] == "sub")["Data"].Single(d => (string)d["Name"] == "a.txt")["Size"]);
+
+        File.WriteAllText(Path.Combine(env, "sub", "new.txt"), "new");
+        File.Delete(Path.Combine(env, "sub", "gone.txt"));
+        main.WaitForLog(written, 3);
+        Assert.Equal(new[] { "a.txt", "new.txt" }, Names(Tree(env)["Data"].Single(d => (string)d["Name"] == "sub")));
+        Assert.Contains("Send sync now to satellites and shares", main.Log);
+        // The program folder is watched too, but its own log file is not a change.
+        Assert.DoesNotContain("Name: gts-service.log", main.Log);
+    }
+
+    [Fact]
+    public void ShareMirrorsDepotChangesLive()
+    {
+        using var main = new ServiceInstance("service.type = main");
+        var share = Path.Combine(main.Root, "share1");
+        File.WriteAllText(Path.Combine(main.Program, "conf", "gt_service_share_s1.cfg"), $"service.satellite.share = {share}\n");
+        var env = Path.Combine(main.Depot, "env1");
+        Directory.CreateDirectory(Path.Combine(main.Depot, "env2"));
+        Directory.CreateDirectory(env);
+        main.Start();
+        ServiceInstance.WaitFor(() => Directory.Exists(Path.Combine(share, "env1")) && Directory.Exists(Path.Combine(share, "env2")), "share folders", service: main);
+
+        foreach (var file in new[] { "changed.txt", "renamed.txt", "deleted.txt" })
+            File.WriteAllText(Path.Combine(env, file), "1");
+        ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "deleted.txt")), "created files in the share", service: main);
+        Assert.Equal("1", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
+
+        File.AppendAllText(Path.Combine(env, "changed.txt"), "2");
+        File.Move(Path.Combine(env, "renamed.txt"), Path.Combine(env, "renamed2.txt"));
+        File.Delete(Path.Combine(env, "deleted.txt"));
+        ServiceInstance.WaitFor(() => !File.Exists(Path.Combine(share, "env1", "deleted.txt")), "deletion in the share", service: main);
+        ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "renamed2.txt")), "rename in the share", service: main);
+        Assert.False(File.Exists(Path.Combine(share, "env1", "renamed.txt")));
+        Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
+    }
+
+    internal static JObject Tree(string environment)
+    {
+        using var archive = ZipFile.OpenRead(Path.Combine(environment, "gts_filetree_structure.zip"));
+        using var reader = new StreamReader(archive.Entries[0].Open());
+        return JObject.Parse(reader.ReadToEnd());
+    }
+
+    private static IEnumerable<string> Names(JToken folder) => folder["Data"].Select(d => (string)d["Name"]).Order();
+}
