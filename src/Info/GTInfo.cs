@@ -24,6 +24,7 @@ public class GTSatelliteInformation : GTAbstractInformation
     /// </summary>
     /// <param name="info"></param>
     /// <param name="context"></param>
+    [JsonConstructor]
     public GTSatelliteInformation(SerializationInfo info, StreamingContext context) : base(info, context)
     {
     }
