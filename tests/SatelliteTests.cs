@@ -6,7 +6,13 @@ using Xunit;
 
 namespace service.Tests;
 
-public class SatelliteTests : IClassFixture<SatelliteFixture>
+[CollectionDefinition("satellites")]
+public class SatelliteCollection : ICollectionFixture<SatelliteFixture>
+{
+}
+
+[Collection("satellites")]
+public class SatelliteTests
 {
     private readonly SatelliteFixture _fixture;
 

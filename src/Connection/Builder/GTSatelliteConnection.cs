@@ -30,7 +30,7 @@ public class GTSatelliteConnection : GTServiceConnection
         {
             CreateNoWindow = true,
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : null,
             Arguments = $"/C \"{cmd}\""
         };
         
