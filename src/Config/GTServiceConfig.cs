@@ -8,6 +8,10 @@ using service.Enums;
 using service.Extensions;
 using service.Logging;
 using NLog;
+using Org.BouncyCastle.Crypto.Engines;
+using Org.BouncyCastle.Crypto.Modes;
+using Org.BouncyCastle.Crypto.Paddings;
+using Org.BouncyCastle.Crypto.Parameters;
 
 namespace service.Config
 {
@@ -212,25 +216,11 @@ namespace service.Config
             {
                 var key = rfc2898DeriveBytes.GetBytes(Keysize / 8);
 
-                using (var aes = Aes.Create())
-                {
-                    aes.BlockSize = Keysize;
-                    aes.Mode = CipherMode.CBC;
-                    aes.Padding = PaddingMode.PKCS7;
+                // Rijndael with a 256-bit block, which .NET's own ciphers don't do.
+                var rijndael = new PaddedBufferedBlockCipher(new CbcBlockCipher(new RijndaelEngine(Keysize)), new Pkcs7Padding());
+                rijndael.Init(false, new ParametersWithIV(new KeyParameter(key), iv));
 
-                    using (var decryptor = aes.CreateDecryptor(key, iv))
-                    using (var msDecrypt = new MemoryStream(cipher))
-                    using (var csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
-                    {
-                        var fromEncrypt = new byte[cipher.Length];
-                        var fromEncryptLength = csDecrypt.Read(fromEncrypt, 0, fromEncrypt.Length);
-
-                        msDecrypt.Close();
-                        csDecrypt.Close();
-
-                        return Encoding.UTF8.GetString(fromEncrypt, 0, fromEncryptLength);
-                    }
-                }
+                return Encoding.UTF8.GetString(rijndael.DoFinal(cipher));
             }
         }
 
