@@ -47,6 +47,7 @@ public class WatcherTests
         Directory.CreateDirectory(env);
         main.Start();
         ServiceInstance.WaitFor(() => Directory.Exists(Path.Combine(share, "env1")) && Directory.Exists(Path.Combine(share, "env2")), "share folders", service: main);
+        WaitForShareQueues(main);
 
         foreach (var file in new[] { "changed.txt", "renamed.txt", "deleted.txt" })
             File.WriteAllText(Path.Combine(env, file), "1");
@@ -60,6 +61,16 @@ public class WatcherTests
         ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "renamed2.txt")), "rename in the share", service: main);
         Assert.False(File.Exists(Path.Combine(share, "env1", "renamed.txt")));
         Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
+    }
+
+    /// <summary>
+    /// A share queue gets the depot's events once it is set up, which ends with the first full sync of its
+    /// environment (refused by the licence) and its schedule.
+    /// </summary>
+    internal static void WaitForShareQueues(ServiceInstance main)
+    {
+        main.WaitForLog("Synchronization disabled!", 2);
+        Thread.Sleep(1000);
     }
 
     internal static JObject Tree(string environment)

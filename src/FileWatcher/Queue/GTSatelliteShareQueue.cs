@@ -262,7 +262,7 @@ namespace service.FileWatcher.Queue
 
             try
             {
-                if (File.GetAttributes(remote).HasFlag(FileAttributes.Directory))
+                if (_worker.DestinationHandler.DirExists(remote))
                 {
                     _worker.DestinationHandler.DeleteFolder(remote, true);
                     Logger.Info("Directory {0} deleted.", remote);

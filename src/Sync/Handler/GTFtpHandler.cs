@@ -19,36 +19,41 @@ public class GTFtpHandler : GTAbstractHandler
     public override void CreateDirectory(string path)
     {
         using FtpClient conn = CreateFtpClient(path);
-        conn.CreateDirectory(path);
+        conn.CreateDirectory(RemotePath(path));
     }
 
     public override void DeleteFile(string path)
     {
         using FtpClient conn = CreateFtpClient(path);
-        conn.DeleteFile(path);
+        conn.DeleteFile(RemotePath(path));
     }
 
     public override void DeleteFolder(string folder, bool recursive = false)
     {
         using FtpClient conn = CreateFtpClient(folder);
-        conn.DeleteDirectory(folder);
+        conn.DeleteDirectory(RemotePath(folder));
     }
 
     public override bool DirExists(string path)
     {
         using FtpClient conn = CreateFtpClient(path);
-        return conn.DirectoryExists(path);
+        return conn.DirectoryExists(RemotePath(path));
     }
 
     /// <summary>
-    /// The client is disposed when this method returns, while the stream it returned is still in
-    /// the caller's hands.
+    /// The file is read into memory, so the stream stays readable after the client is disposed; a
+    /// failed download throws, as a missing local file does.
     /// </summary>
     public override Stream GetFileReader(string file)
     {
         using FtpClient conn = CreateFtpClient(file);
-        Stream stream = new FtpDataStream(conn);
-        conn.DownloadStream(stream, file);
+        Stream stream = new MemoryStream();
+        if (!conn.DownloadStream(stream, RemotePath(file)))
+        {
+            throw new FileNotFoundException("Could not download " + file);
+        }
+
+        stream.Position = 0;
 
         return stream;
     }
@@ -56,7 +61,7 @@ public class GTFtpHandler : GTAbstractHandler
     public override void MoveDirectory(string oldPath, string newPath)
     {
         using FtpClient conn = CreateFtpClient(oldPath);
-        conn.MoveDirectory(oldPath, newPath);
+        conn.MoveDirectory(RemotePath(oldPath), RemotePath(newPath));
     }
 
     public override void SetTimeAndSecurityContext(string destinationFile, GTFileInfo key)
@@ -70,11 +75,11 @@ public class GTFtpHandler : GTAbstractHandler
         if (key != null)
         {
             // The second call overwrites the first with the UTC time.
-            connection.SetModifiedTime(destinationFile, key.LastWriteTime);
-            connection.SetModifiedTime(destinationFile, key.LastWriteTimeUtc);
+            connection.SetModifiedTime(RemotePath(destinationFile), key.LastWriteTime);
+            connection.SetModifiedTime(RemotePath(destinationFile), key.LastWriteTimeUtc);
         }
         // Grants read and execute to owner, group and others.
-        connection.SetFilePermissions(destinationFile,
+        connection.SetFilePermissions(RemotePath(destinationFile),
             FtpPermission.Read | FtpPermission.Execute,
             FtpPermission.Read | FtpPermission.Execute,
             FtpPermission.Read | FtpPermission.Execute);
@@ -84,26 +89,31 @@ public class GTFtpHandler : GTAbstractHandler
     {
         using FtpClient conn = CreateFtpClient(destination);
 
-        using Stream stream = new FtpDataStream(conn);
-        conn.DownloadStream(stream, destination);
         // Reads the whole source into memory; this needs a seekable stream with a known Length. A
         // single Read call may return fewer bytes than asked for.
         byte[] buffer = new byte[reader.Length];
         reader.Read(buffer, 0, buffer.Length);
         reader.Close();
 
-        conn.UploadBytes(buffer, destination);
+        conn.UploadBytes(buffer, RemotePath(destination));
     }
 
     private static FtpClient CreateFtpClient(string path)
     {
+        var uri = new Uri(path);
         FtpClient conn = new FtpClient(
-            path,
+            uri.Host,
             GTGlobals.Config["service.sync.user"],
-            GTGlobals.Config["service.sync.password"]);
+            GTGlobals.Config["service.sync.password"],
+            uri.Port);
 
         conn.AutoConnect();
 
         return conn;
     }
+
+    /// <summary>
+    /// The path on the server of an ftp:// URL, as the client's operations take it.
+    /// </summary>
+    private static string RemotePath(string url) => Uri.UnescapeDataString(new Uri(url).AbsolutePath);
 }
