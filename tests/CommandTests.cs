@@ -46,7 +46,7 @@ public class CommandTests
     }
 
     [Fact]
-    public void UpdateFromTheMainsProgramFolderStartsTheUpdaterAndStops()
+    public async Task UpdateFromTheMainsProgramFolderStartsTheUpdaterAndStops()
     {
         var main = _fixture.Main;
         var settings = $"service.type = satellite\nservice.sync.source = {_fixture.EmptyDepot}\nservice.update.source = {main.Program}\n";
@@ -56,10 +56,18 @@ public class CommandTests
         File.WriteAllText(Path.Combine(main.Program, "update-marker.txt"), "new version");
         main.WaitForLog(tree, trees + 1);
 
+        var progress = new ConcurrentQueue<string>();
+        var status = await main.ConnectAsync("/status");
+        status.On<string, string>("UpdateStatus", (name, text) => progress.Enqueue(name + ": " + text));
         using var satellite = _fixture.Satellite("satupd", _fixture.EmptyDepot,
             s => File.WriteAllText(Path.Combine(s.Program, "conf", "gt_service_satupd.cfg"), settings));
         satellite.WaitForLog("Service needs update");
         ServiceInstance.WaitFor(() => satellite.HasExited, "the updated satellite to stop", 60);
+        await status.DisposeAsync();
+
+        // The sync's progress as the main's status records get it.
+        Assert.Contains(progress, p => p.StartsWith("satupd: Prepare synchronization. Found  Files "));
+        Assert.Contains("satupd: Synchronizing", progress);
 
         Assert.Equal("new version", File.ReadAllText(Path.Combine(satellite.Program, "update-marker.txt")));
         Assert.Contains("GTSUpdater.exe", File.ReadAllText(Path.Combine(satellite.Program, "gts_update.log")));

@@ -20,9 +20,14 @@ public class StartTests
 
         var zip = Path.Combine(main.Depot, "gts_caddepot_structure.zip");
         main.WaitForLog("Written " + zip);
-        using (var archive = ZipFile.OpenRead(zip))
-        using (var reader = new StreamReader(archive.Entries[0].Open()))
-            Assert.Equal(new[] { "envA", "envB" }, JsonConvert.DeserializeObject<List<string>>(reader.ReadToEnd()).Order());
+        Assert.Equal(new[] { "envA", "envB" }, Environments(zip));
+
+        // Environments added, renamed and deleted while it runs.
+        Directory.CreateDirectory(Path.Combine(main.Depot, "envC"));
+        Directory.Move(Path.Combine(main.Depot, "envB"), Path.Combine(main.Depot, "envB2"));
+        Directory.Delete(Path.Combine(main.Depot, "envA"), true);
+        ServiceInstance.WaitFor(() => main.Occurrences("Written " + zip) >= 4 && Environments(zip).SequenceEqual(new[] { "envB2", "envC" }),
+            "the depot list to follow", service: main);
 
         var connection = await main.ConnectAsync("/satInfo");
         var answer = new TaskCompletionSource<string>();
@@ -38,5 +43,12 @@ public class StartTests
         // The firewall rule for the REST port went through the netsh.exe stand-in.
         Assert.Contains($"add rule name=GENIUS TOOLS Starter Service protocol=TCP dir=in localport={main.Port}",
             File.ReadAllText(Path.Combine(main.Bin, "netsh.exe.log")));
+    }
+
+    private static IEnumerable<string> Environments(string zip)
+    {
+        using var archive = ZipFile.OpenRead(zip);
+        using var reader = new StreamReader(archive.Entries[0].Open());
+        return JsonConvert.DeserializeObject<List<string>>(reader.ReadToEnd()).Order().ToList();
     }
 }
