@@ -175,6 +175,7 @@ public sealed class ServiceInstance : IDisposable
     private static void CopyExecutable(string from, string to)
     {
         File.Copy(from, to, true);
+        File.SetLastWriteTimeUtc(to, File.GetLastWriteTimeUtc(from));
         File.SetUnixFileMode(to, File.GetUnixFileMode(from) | UnixFileMode.UserExecute);
     }
 
