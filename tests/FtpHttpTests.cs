@@ -73,24 +73,10 @@ public class FtpHttpTests
         using var main = new ServiceInstance("service.type = main\nservice.sync.user = anonymous");
         File.WriteAllText(Path.Combine(main.Program, "conf", "gt_service_share_ftp1.cfg"),
             $"service.share.handler = ftp\nservice.satellite.share = ftp://127.0.0.1:{server.Port}/share\n");
-        var env = Path.Combine(main.Depot, "env1");
-        Directory.CreateDirectory(env);
+        Directory.CreateDirectory(Path.Combine(main.Depot, "env1"));
         Directory.CreateDirectory(Path.Combine(main.Depot, "env2"));
-        var share = Path.Combine(server.Root, "share");
         main.Start();
-        ServiceInstance.WaitFor(() => Directory.Exists(Path.Combine(share, "env1")) && Directory.Exists(Path.Combine(share, "env2")), "share folders on the server", service: main);
-        WatcherTests.WaitForShareQueues(main);
 
-        foreach (var file in new[] { "changed.txt", "renamed.txt", "deleted.txt" })
-            File.WriteAllText(Path.Combine(env, file), "1");
-        ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "deleted.txt")), "created files on the server", service: main);
-
-        File.AppendAllText(Path.Combine(env, "changed.txt"), "2");
-        File.Move(Path.Combine(env, "renamed.txt"), Path.Combine(env, "renamed2.txt"));
-        File.Delete(Path.Combine(env, "deleted.txt"));
-        ServiceInstance.WaitFor(() => !File.Exists(Path.Combine(share, "env1", "deleted.txt")), "deletion on the server", service: main);
-        ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "renamed2.txt")), "rename on the server", service: main);
-        Assert.False(File.Exists(Path.Combine(share, "env1", "renamed.txt")));
-        Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
+        WatcherTests.AssertShareMirrors(main, Path.Combine(server.Root, "share"));
     }
 }

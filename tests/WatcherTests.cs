@@ -42,12 +42,25 @@ public class WatcherTests
         using var main = new ServiceInstance("service.type = main");
         var share = Path.Combine(main.Root, "share1");
         File.WriteAllText(Path.Combine(main.Program, "conf", "gt_service_share_s1.cfg"), $"service.satellite.share = {share}\n");
-        var env = Path.Combine(main.Depot, "env1");
+        Directory.CreateDirectory(Path.Combine(main.Depot, "env1"));
         Directory.CreateDirectory(Path.Combine(main.Depot, "env2"));
-        Directory.CreateDirectory(env);
         main.Start();
+
+        AssertShareMirrors(main, share);
+    }
+
+    /// <summary>
+    /// The share (a folder here, or the folder that an FTP server serves) gets the depot's environment folders,
+    /// then the files created, changed, renamed and deleted in env1.
+    /// </summary>
+    internal static void AssertShareMirrors(ServiceInstance main, string share)
+    {
+        var env = Path.Combine(main.Depot, "env1");
         ServiceInstance.WaitFor(() => Directory.Exists(Path.Combine(share, "env1")) && Directory.Exists(Path.Combine(share, "env2")), "share folders", service: main);
-        WaitForShareQueues(main);
+        // A share queue gets the depot's events once it is set up, which ends with the first full sync of its
+        // environment (refused by the licence) and its schedule.
+        main.WaitForLog("Synchronization disabled!", 2);
+        Thread.Sleep(1000);
 
         foreach (var file in new[] { "changed.txt", "renamed.txt", "deleted.txt" })
             File.WriteAllText(Path.Combine(env, file), "1");
@@ -61,16 +74,6 @@ public class WatcherTests
         ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "renamed2.txt")), "rename in the share", service: main);
         Assert.False(File.Exists(Path.Combine(share, "env1", "renamed.txt")));
         Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
-    }
-
-    /// <summary>
-    /// A share queue gets the depot's events once it is set up, which ends with the first full sync of its
-    /// environment (refused by the licence) and its schedule.
-    /// </summary>
-    internal static void WaitForShareQueues(ServiceInstance main)
-    {
-        main.WaitForLog("Synchronization disabled!", 2);
-        Thread.Sleep(1000);
     }
 
     internal static JObject Tree(string environment)
