@@ -53,13 +53,8 @@ public class SatelliteTests
         Assert.Equal(3, (int)envS1["TotalSize"]);
         Assert.Equal("Net Share not found", (string)JObject.Parse(_fixture.Record("sata"))["NetShareName"]);
 
-        var connection = await _fixture.Main.ConnectAsync("/satInfo");
-        var answer = new TaskCompletionSource<string>();
-        connection.On<string>("ReceiveSatellitesInfo", answer.SetResult);
-        await connection.InvokeAsync("GetSatellitesInfo");
-        var records = JsonConvert.DeserializeObject<List<string>>(await answer.Task.WaitAsync(TimeSpan.FromSeconds(20)))
+        var records = JsonConvert.DeserializeObject<List<string>>(await _fixture.Main.GetSatellitesInfoAsync())
             .Select(JObject.Parse).ToList();
-        await connection.DisposeAsync();
         Assert.Equal(Directory.GetFiles(Path.Combine(_fixture.Main.Program, "results"), "*.json").Length, records.Count);
         Assert.Contains(records, r => (string)r["Name"] == "satb" && (string)r["Status"] == "Running");
     }

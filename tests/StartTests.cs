@@ -1,5 +1,3 @@
-using System.IO.Compression;
-using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using service.Tests.Support;
 using Xunit;
@@ -22,20 +20,19 @@ public class StartTests
         main.WaitForLog("Written " + zip);
         Assert.Equal(new[] { "envA", "envB" }, Environments(zip));
 
-        // Environments added, renamed and deleted while it runs.
+        // Environments added, renamed and deleted while it runs: once the environments' watchers are up, the
+        // depot's own watcher, set up on the same thread just after them, is too.
+        main.WaitForLog("Written " + Path.Combine(main.Depot, "envA", "gts_filetree_structure.zip"));
+        main.WaitForLog("Written " + Path.Combine(main.Depot, "envB", "gts_filetree_structure.zip"));
+        Thread.Sleep(1000);
         Directory.CreateDirectory(Path.Combine(main.Depot, "envC"));
         Directory.Move(Path.Combine(main.Depot, "envB"), Path.Combine(main.Depot, "envB2"));
         Directory.Delete(Path.Combine(main.Depot, "envA"), true);
         ServiceInstance.WaitFor(() => main.Occurrences("Written " + zip) >= 4 && Environments(zip).SequenceEqual(new[] { "envB2", "envC" }),
             "the depot list to follow", service: main);
 
-        var connection = await main.ConnectAsync("/satInfo");
-        var answer = new TaskCompletionSource<string>();
-        connection.On<string>("ReceiveSatellitesInfo", answer.SetResult);
         Directory.CreateDirectory(Path.Combine(main.Program, "results"));
-        await connection.InvokeAsync("GetSatellitesInfo");
-        Assert.Equal("[]", await answer.Task.WaitAsync(TimeSpan.FromSeconds(20)));
-        await connection.DisposeAsync();
+        Assert.Equal("[]", await main.GetSatellitesInfoAsync());
 
         Assert.DoesNotContain("MissingManifestResourceException", main.Log);
         Assert.DoesNotContain("DllNotFoundException", main.Log);
@@ -45,10 +42,6 @@ public class StartTests
             File.ReadAllText(Path.Combine(main.Bin, "netsh.exe.log")));
     }
 
-    private static IEnumerable<string> Environments(string zip)
-    {
-        using var archive = ZipFile.OpenRead(zip);
-        using var reader = new StreamReader(archive.Entries[0].Open());
-        return JsonConvert.DeserializeObject<List<string>>(reader.ReadToEnd()).Order().ToList();
-    }
+    private static IEnumerable<string> Environments(string zip) =>
+        JsonConvert.DeserializeObject<List<string>>(ServiceInstance.ReadStructureZip(zip)).Order().ToList();
 }

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Newtonsoft.Json.Linq;
 using service.Tests.Support;
 using Xunit;
@@ -76,12 +75,8 @@ public class WatcherTests
         Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
     }
 
-    internal static JObject Tree(string environment)
-    {
-        using var archive = ZipFile.OpenRead(Path.Combine(environment, "gts_filetree_structure.zip"));
-        using var reader = new StreamReader(archive.Entries[0].Open());
-        return JObject.Parse(reader.ReadToEnd());
-    }
+    private static JObject Tree(string environment) =>
+        JObject.Parse(ServiceInstance.ReadStructureZip(Path.Combine(environment, "gts_filetree_structure.zip")));
 
     private static IEnumerable<string> Names(JToken folder) => folder["Data"].Select(d => (string)d["Name"]).Order();
 }

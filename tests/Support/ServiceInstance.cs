@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -24,14 +25,14 @@ public sealed class ServiceInstance : IDisposable
         BuiltProgram = Path.Combine(RepoRoot, "src", "bin", testBin.Parent.Name, testBin.Name);
     }
 
-    public ServiceInstance(string settings, string hostname = null, IDictionary<string, string> environment = null)
+    public ServiceInstance(string settings, string hostname = null)
     {
         Root = NewFolder();
         Program = Path.Combine(Root, "svc", "gts-service-latest");
         Depot = Path.Combine(Root, "caddepot");
         Bin = Path.Combine(Root, "bin");
         Hostname = hostname;
-        Environment = environment ?? new Dictionary<string, string>();
+        Environment = new Dictionary<string, string>();
         CopyFolder(BuiltProgram, Program);
         Directory.CreateDirectory(Depot);
         Directory.CreateDirectory(Bin);
@@ -158,7 +159,27 @@ public sealed class ServiceInstance : IDisposable
         }
     }
 
-    public static void CopyFolder(string from, string to)
+    /// <summary>The one JSON entry of a structure zip that the main writes.</summary>
+    public static string ReadStructureZip(string zip)
+    {
+        using var archive = ZipFile.OpenRead(zip);
+        using var reader = new StreamReader(archive.Entries[0].Open());
+        return reader.ReadToEnd();
+    }
+
+    /// <summary>GetSatellitesInfo on /satInfo, as a SignalR client calls it: the answer's JSON list of records.</summary>
+    public async Task<string> GetSatellitesInfoAsync()
+    {
+        var connection = await ConnectAsync("/satInfo");
+        var answer = new TaskCompletionSource<string>();
+        connection.On<string>("ReceiveSatellitesInfo", answer.SetResult);
+        await connection.InvokeAsync("GetSatellitesInfo");
+        var result = await answer.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await connection.DisposeAsync();
+        return result;
+    }
+
+    private static void CopyFolder(string from, string to)
     {
         foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(Path.Combine(to, Path.GetRelativePath(from, dir)));
