@@ -46,6 +46,12 @@ namespace service
             try
             {
                 await this.Prepare();
+                // Prepare has already stopped the service when the configuration is invalid or the
+                // licence manager could not be created, so neither role is started then.
+                if (!GTGlobals.Config.ConfRight || GTGlobals.LicenseManager == null)
+                {
+                    return;
+                }
 
                 if (GTGlobals.Config.IsMain)
                 {
@@ -182,7 +188,7 @@ namespace service
 
             // The old rule is deleted first so repeated starts do not pile up duplicate rules with
             // the same name.
-            var removeProcess = new Process();
+            using var removeProcess = new Process();
             removeProcess.StartInfo.FileName = Path.Combine(Environment.SystemDirectory, "netsh.exe");
             removeProcess.StartInfo.Arguments = "advfirewall firewall delete rule name=\"GENIUS TOOLS Starter Service\"";
             removeProcess.StartInfo.CreateNoWindow = true;
@@ -196,12 +202,13 @@ namespace service
                 Logger.Error("Invalid value for service.rest.port, firewall rule not added.");
                 return;
             }
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = Path.Combine(Environment.SystemDirectory, "netsh.exe");
             process.StartInfo.Arguments = $"advfirewall firewall add rule name=\"GENIUS TOOLS Starter Service\" protocol=TCP dir=in localport={port} security=notrequired action=allow profile=any enable=yes";
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
             process.Start();
+            process.WaitForExit();
         }
 
         private static bool CheckSatSharePath(GTShareConfig share)
@@ -235,7 +242,7 @@ namespace service
                                // deleted.
                                var deleteEnvironments = remEnv.Except(allEnvironments).ToList();
 
-                               var whitelist = share["service.environment.whitelist"].Split(',');
+                               var whitelist = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                                // With a non-empty whitelist, depot environments not listed are
                                // deleted as well; an empty whitelist shares all.
                                if (!share["service.environment.whitelist"].IsEmpty())
@@ -316,8 +323,7 @@ namespace service
             else
             {
                 Logger.Error("The configuration file is not filled properly.");
-                // A bad config stops the service, but ExecuteAsync then continues with
-                // Config.IsMain as if preparation had completed.
+                // A bad config stops the service; ExecuteAsync then starts neither role.
                 await this.StopAsync(new CancellationToken(true));
             }
         }

@@ -36,7 +36,9 @@ public class CommandTests
         await connection.DisposeAsync();
         await status.DisposeAsync();
 
-        Assert.All(new[] { "cmdstop", "cmdrestart", "cmddelete" }, name => Assert.Equal("Restart", shutdowns[name]));
+        Assert.Equal("Stop", shutdowns["cmdstop"]);
+        Assert.Equal("Restart", shutdowns["cmdrestart"]);
+        Assert.Equal("Stop", shutdowns["cmddelete"]);
         Assert.Equal("Stopped", (string)JObject.Parse(_fixture.Record("cmdstop"))["Status"]);
         Assert.Contains("GTSUpdater.exe", File.ReadAllText(Path.Combine(restart.Program, "gts_update.log")));
         Assert.False(File.Exists(Path.Combine(stop.Program, "gts_update.log")));

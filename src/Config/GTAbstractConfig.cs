@@ -11,7 +11,7 @@ public abstract class GTAbstractConfig : Dictionary<string, string>
     [NonSerialized]
     protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
 
-    protected GTAbstractConfig(SerializationInfo info, StreamingContext context)
+    protected GTAbstractConfig(SerializationInfo info, StreamingContext context) : base(info, context)
     {
     }
 

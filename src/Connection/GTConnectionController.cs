@@ -27,7 +27,10 @@ namespace service.Connection
             _app.MapHub<GTStatusHub>("/status");
             _app.MapHub<GTMainHub>("/main");
 
-            _app.RunAsync(GTServiceConfig.BaseUrl);
+            // Started here and waited for, so a host that cannot start (e.g. its port is in use)
+            // fails the service start instead of leaving it without hubs.
+            _app.Urls.Add(GTServiceConfig.BaseUrl);
+            _app.StartAsync().GetAwaiter().GetResult();
         }
 
         public void Stop()

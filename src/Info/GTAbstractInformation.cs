@@ -65,8 +65,10 @@ public abstract class GTAbstractInformation
     protected static string GetNetShare()
     {
         using var wmiClass = new ManagementClass("Win32_Share", new ObjectGetOptions());
-        foreach (var share in wmiClass.GetInstances())
+        using var shares = wmiClass.GetInstances();
+        foreach (var share in shares)
         {
+            using var shareObject = share;
             if (
                 string.Equals(share["Path"].ToString().TrimEnd('\\', '/'),
                     GTGlobals.CadDepot.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))

@@ -43,10 +43,19 @@ public static class GTGlobalSyncInformation
     public static void Reset(string name)
     {
         _lastUpdate = DateTime.MinValue;
-        // Plain writes with no lock; a call racing with AddFilesToSync can leave counts from the
-        // earlier run.
-        _filesToCopy = 0;
-        _sizeToCopy = 0;
+        // Under the same semaphore as AddFilesToSync, so a report in progress cannot leave counts
+        // from the earlier run.
+        SemaphoreSlim.Wait();
+        try
+        {
+            _filesToCopy = 0;
+            _sizeToCopy = 0;
+        }
+        finally
+        {
+            SemaphoreSlim.Release();
+        }
+
         // Sends an empty status before the text is reset.
         SendStatus(string.Empty, name);
         _text = "Prepare synchronization. Found ";

@@ -42,9 +42,15 @@ namespace service.Utils
         {
             var newTempFolder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(newTempFolder);
-            File.Copy(file, Path.Combine(newTempFolder, Path.GetFileName(file)));
-            ZipFile.CreateFromDirectory(newTempFolder, zipFile);
-            Directory.Delete(newTempFolder, true);
+            try
+            {
+                File.Copy(file, Path.Combine(newTempFolder, Path.GetFileName(file)));
+                ZipFile.CreateFromDirectory(newTempFolder, zipFile);
+            }
+            finally
+            {
+                Directory.Delete(newTempFolder, true);
+            }
         }
 
         /// <summary>

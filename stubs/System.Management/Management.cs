@@ -9,7 +9,7 @@ public class ObjectGetOptions
 {
 }
 
-public class ManagementBaseObject
+public class ManagementBaseObject : IDisposable
 {
     private readonly Dictionary<string, object> _properties = new(StringComparer.OrdinalIgnoreCase);
 
@@ -18,10 +18,17 @@ public class ManagementBaseObject
         get => _properties[propertyName];
         internal set => _properties[propertyName] = value;
     }
+
+    public void Dispose()
+    {
+    }
 }
 
-public class ManagementObjectCollection : List<ManagementBaseObject>
+public class ManagementObjectCollection : List<ManagementBaseObject>, IDisposable
 {
+    public void Dispose()
+    {
+    }
 }
 
 public class ManagementClass : IDisposable

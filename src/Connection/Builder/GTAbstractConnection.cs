@@ -6,6 +6,10 @@ namespace service.Connection.Builder;
 
 public class GTAbstractConnection
 {
+    private const int StartRetrySeconds = 5;
+
+    private readonly CancellationTokenSource _closing = new();
+
     private Action? _lastInvokeAction;
 
     public readonly HubConnection Connection;
@@ -23,11 +27,12 @@ public class GTAbstractConnection
         Connection.Reconnecting += Connection_Reconnecting;
         Connection.Reconnected += Connection_Reconnected;
         
-        Connection.StartAsync().ConfigureAwait(true);
+        _ = StartAsync();
     }
 
     public void CloseConnection()
     {
+        _closing.Cancel();
         Connection.StopAsync().ConfigureAwait(true);
     }
 
@@ -59,6 +64,35 @@ public class GTAbstractConnection
         }
     }
     
+    /// <summary>
+    /// Automatic reconnect only covers a link that was up, so a first start that fails is retried
+    /// until the hub server answers or the connection is closed; then the invoke that failed
+    /// meanwhile is repeated, as after a reconnect.
+    /// </summary>
+    private async Task StartAsync()
+    {
+        var retried = false;
+        while (true)
+        {
+            try
+            {
+                await Connection.StartAsync(_closing.Token);
+                if (retried)
+                {
+                    _lastInvokeAction?.Invoke();
+                }
+
+                return;
+            }
+            catch (Exception e) when (!_closing.IsCancellationRequested)
+            {
+                Logger.Debug(e);
+                retried = true;
+                await Task.Delay(TimeSpan.FromSeconds(StartRetrySeconds), _closing.Token);
+            }
+        }
+    }
+
     private Task Connection_Closed(Exception? arg)
     {
         Logger.Debug("connection closed {0}", arg);

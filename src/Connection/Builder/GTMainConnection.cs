@@ -37,7 +37,7 @@ public partial class GTMainConnection : GTServiceConnection
             UseShellExecute = false
         };
         
-        Process.Start(info);
+        Process.Start(info)?.Dispose();
     }
 
     private void OnSyncSatShare(string name)

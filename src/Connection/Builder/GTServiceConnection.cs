@@ -25,7 +25,7 @@ public class GTServiceConnection : GTAbstractConnection
         
         Logger.Info("restart {0}", name);
 
-        SendShutdownInfo();
+        SendShutdownInfo("Restart");
         GTUpdateManager.RestartThread();
     }
     
@@ -36,16 +36,16 @@ public class GTServiceConnection : GTAbstractConnection
 
         Logger.Info("stop {0}", name);
         
-        SendShutdownInfo();
+        SendShutdownInfo("Stop");
         GTGlobals.DoStop(0);
     }
 
-    private static void SendShutdownInfo()
+    private static void SendShutdownInfo(string reason)
     {
         var info = new GTShutdownInfo
         {
             ShutDownTime = DateTime.UtcNow.ToString(),
-            ErrorMessage = "Restart"
+            ErrorMessage = reason
         };
         
         info.SendShutdownInfo();

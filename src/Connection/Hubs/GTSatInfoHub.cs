@@ -19,8 +19,9 @@ namespace service.Connection.Hubs
             try
             {
                 List<string> list = [];
-                foreach (var file in Directory.EnumerateFiles(
-                    Path.Combine(Environment.CurrentDirectory, "results"), "*.json"))
+                // Before the first status arrives there is no results folder, and no records.
+                var results = Path.Combine(Environment.CurrentDirectory, "results");
+                foreach (var file in Directory.Exists(results) ? Directory.EnumerateFiles(results, "*.json") : [])
                 {
                     var res = File.ReadAllText(file);
                     list.Add(res);

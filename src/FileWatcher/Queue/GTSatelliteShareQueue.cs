@@ -139,7 +139,7 @@ namespace service.FileWatcher.Queue
                 var envDirs = _worker.DestinationHandler.GetShareEnvs(share["service.satellite.share"]);
 
                 var delEnvs = envDirs.Except(envs).ToList();
-                var whiteList = share["service.environment.whitelist"].Split(',');
+                var whiteList = share["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                 if (!share["service.environment.whitelist"].IsEmpty())
                 {
                     delEnvs.AddRange(envs.Except(whiteList));
