@@ -1,4 +1,7 @@
+using System.Diagnostics;
 using Newtonsoft.Json.Linq;
+using service.FileWatcher;
+using service.FileWatcher.Queue;
 using service.Tests.Support;
 using Xunit;
 
@@ -73,6 +76,74 @@ public class WatcherTests
         ServiceInstance.WaitFor(() => File.Exists(Path.Combine(share, "env1", "renamed2.txt")), "rename in the share", service: main);
         Assert.False(File.Exists(Path.Combine(share, "env1", "renamed.txt")));
         Assert.Equal("12", File.ReadAllText(Path.Combine(share, "env1", "changed.txt")));
+    }
+
+    [Fact]
+    public void QueueMissesNoEventAndKeepsItsStackDepthOverManyBatches()
+    {
+        var delay = GTAbstractQueue.DefaultDelay;
+        GTAbstractQueue.DefaultDelay = 0;
+        var queue = new CountingQueue(ServiceInstance.NewFolder());
+        try
+        {
+            // The first batch's own event comes in just after the queue was found empty.
+            queue.Enqueue(queue.NewEvent());
+            ServiceInstance.WaitFor(() => queue.StackDepths.Count == 2, "the event queued while a batch ended", 10);
+            for (var batch = 3; batch <= 6; batch++)
+            {
+                queue.Enqueue(queue.NewEvent());
+                ServiceInstance.WaitFor(() => queue.StackDepths.Count == batch, "batch " + batch, 10);
+            }
+
+            Assert.Single(queue.StackDepths.Distinct());
+        }
+        finally
+        {
+            queue.StopThread();
+            GTAbstractQueue.DefaultDelay = delay;
+        }
+    }
+
+    /// <summary>A queue whose batches only record the worker's stack depth; the first batch queues one more event.</summary>
+    private sealed class CountingQueue : GTAbstractQueue
+    {
+        private readonly string _folder;
+
+        public CountingQueue(string folder)
+        {
+            _folder = folder;
+            SyncLockFile = Path.Combine(folder, ".syncLock");
+            WorkerThread = new Thread(WaitForEvent);
+            WorkerThread.Start();
+        }
+
+        public List<int> StackDepths { get; } = [];
+
+        public GTFileEvent NewEvent() => new(new FileSystemEventArgs(WatcherChangeTypes.Changed, _folder, "a.txt"));
+
+        public override void Enqueue(GTFileEvent fileEvent)
+        {
+            DoEnqueue(fileEvent, "CountingQueue");
+            ReleaseThreadLock(0);
+        }
+
+        public override void StopThread()
+        {
+            IsInterrupted = true;
+            SignalEvent?.Set();
+        }
+
+        protected override bool Dequeue()
+        {
+            while (FileEventQueue.TryDequeue(out _))
+            {
+            }
+
+            StackDepths.Add(new StackTrace().FrameCount);
+            if (StackDepths.Count == 1)
+                Enqueue(NewEvent());
+            return true;
+        }
     }
 
     private static JObject Tree(string environment) =>

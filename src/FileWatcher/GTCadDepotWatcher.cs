@@ -100,7 +100,7 @@ public class GTCadDepotWatcher : IDisposable
 
         // _fileWatcher is assigned on the watcher thread, so it can still be null if Dispose runs
         // very early.
-        _fileWatcher.Dispose();
+        _fileWatcher?.Dispose();
         CadDepotWaitEvent.Dispose();
     }
 

@@ -79,9 +79,9 @@ public class GTEnvironmentWatcher : IDisposable
         try
         {
             _ = ResetEvent.Set();
-            // Waits at most 10 ms; the queue is then stopped regardless of whether the thread has
-            // ended.
-            _ = _t.Join(10);
+            // Waits for the thread, which ends once it has created the handler, so a handler
+            // still being created is stopped too.
+            _t.Join();
             _fileEventHandler?.Stop();
         }
         catch

@@ -57,6 +57,7 @@ public class GTFileEventHandler : IDisposable
     public void Stop()
     {
         _workerQueue.StopThread();
+        _fileSystemWatcher.Dispose();
     }
 
     /// <summary>

@@ -127,25 +127,19 @@ public abstract class GTAbstractQueue : IDisposable
     /// </summary>
     protected void DoWork()
     {
-        // Counts down one step per second; with Delay at 10 processing starts after about 10 quiet
-        // seconds.
-        while (Delay > 0)
+        do
         {
-            Thread.Sleep(1000);
-            _ = Interlocked.Decrement(ref Delay);
+            // Counts down one step per second; with Delay at 10 processing starts after about 10
+            // quiet seconds.
+            while (Delay > 0)
+            {
+                Thread.Sleep(1000);
+                _ = Interlocked.Decrement(ref Delay);
+            }
         }
-
-        bool isEvent = Dequeue();
-        if (isEvent)
-        {
-            WaitForEvent();
-        }
-        else
-        {
-            // An empty dequeue re-enters the countdown by recursion; with Delay already 0 it loops
-            // without sleeping until an event arrives or a later enqueue resets Delay.
-            DoWork();
-        }
+        // A dequeue cut short by a new event re-enters the countdown; a finished one returns to
+        // WaitForEvent.
+        while (!Dequeue());
     }
 
     /// <summary>
@@ -186,26 +180,32 @@ public abstract class GTAbstractQueue : IDisposable
     /// </summary>
     protected void WaitForEvent()
     {
-        //Stopped?
-        if (IsInterrupted)
+        while (true)
         {
-            Logger.Info("Queue is interrupted.");
-            return;
-        }
+            //Stopped?
+            if (IsInterrupted)
+            {
+                Logger.Info("Queue is interrupted.");
+                return;
+            }
 
-        // Each wait uses a fresh event, so a signal given before this point is lost;
-        // ReleaseThreadLock retries to cover that gap.
-        SignalEvent?.Close();
-        SignalEvent = new ManualResetEvent(false);
-        _ = SignalEvent.WaitOne(-1);
-        // Checked again after waking, because StopThread sets the flag and then signals.
-        if (IsInterrupted)
-        {
-            return;
-        }
+            // Each wait uses a fresh event, so a signal given to the old one is lost; an event
+            // queued meanwhile is therefore looked for before waiting.
+            SignalEvent?.Close();
+            SignalEvent = new ManualResetEvent(false);
+            if (FileEventQueue.IsEmpty)
+            {
+                _ = SignalEvent.WaitOne(-1);
+            }
 
-        // Continues by recursion rather than a loop, so each processing cycle adds stack depth.
-        DoWork();
+            // Checked again after waking, because StopThread sets the flag and then signals.
+            if (IsInterrupted)
+            {
+                return;
+            }
+
+            DoWork();
+        }
     }
 
     /// <summary>

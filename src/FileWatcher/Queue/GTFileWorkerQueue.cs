@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -23,7 +24,7 @@ namespace service.FileWatcher.Queue
         private readonly string _rootDir;
         private bool _isValid = true;
 
-        public Dictionary<string, GTSatelliteShareQueue> SatShareQueue { get; } = [];
+        public ConcurrentDictionary<string, GTSatelliteShareQueue> SatShareQueue { get; } = [];
 
         public GTFileWorkerQueue(string dir)
         {
@@ -38,7 +39,9 @@ namespace service.FileWatcher.Queue
 
             if (_rootDir.Contains(GTGlobals.CadDepot))
             {
-                StartSatelliteSharesAsync(dir).ConfigureAwait(false);
+                StartSatelliteSharesAsync(dir).ContinueWith(
+                    t => Logger.Error("Could not start share queues for {0}. \nError: {1}", dir, t.Exception),
+                    TaskContinuationOptions.OnlyOnFaulted);
             }
 
             WorkerThread = new Thread(WaitForEvent);
