@@ -1,3 +1,5 @@
+using System.IO.Compression;
+using FluentFTP.Exceptions;
 using service.Sync.Handler;
 using service.Sync.Worker;
 using service.Tests.Support;
@@ -64,6 +66,31 @@ public class FtpHttpTests
 
         Assert.Contains($"Cannot sync with main server, {source}/env1/gts_filetree_structure.zip not found.", InProcess.Log);
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(destination, "env1")));
+    }
+
+    [Fact]
+    public void FtpHandlerUploadsAStreamThatCannotSeekAndDeletesAFullFolderOnlyWithRecursion()
+    {
+        var root = ServiceInstance.NewFolder();
+        using var server = Server.Ftp(root);
+        InProcess.PrepareSync(Settings("ftp", $"ftp://127.0.0.1:{server.Port}/caddepot", "service.sync.user = anonymous\n"),
+            Path.Combine(ServiceInstance.NewFolder(), "caddepot"));
+        var handler = new GTFtpHandler(null);
+        var folder = $"ftp://127.0.0.1:{server.Port}/share";
+        handler.CreateDirectory(folder);
+
+        var content = Enumerable.Range(0, 300_000).Select(i => (byte)(i % 251)).ToArray();
+        var packed = new MemoryStream();
+        using (var zip = new GZipStream(packed, CompressionLevel.Fastest, true))
+            zip.Write(content);
+        packed.Position = 0;
+        handler.WriteFile(new GZipStream(packed, CompressionMode.Decompress), folder + "/big.bin");
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(root, "share", "big.bin")));
+
+        Assert.Throws<FtpCommandException>(() => handler.DeleteFolder(folder));
+        Assert.True(File.Exists(Path.Combine(root, "share", "big.bin")));
+        handler.DeleteFolder(folder, true);
+        Assert.False(Directory.Exists(Path.Combine(root, "share")));
     }
 
     [Fact]

@@ -68,4 +68,24 @@ public class SyncTests
         AssertChangesSynced(destination);
         AssertMirrored(source, destination);
     }
+
+    [Fact]
+    public void SyncJobThatCannotBeScheduledIsLogged()
+    {
+        // An interval of 0 minutes passes the settings' check, but Quartz refuses such a schedule.
+        InProcess.PrepareSync($"service.type = satellite\nservice.sync.interval = 0\nservice.rest.baseaddress = 127.0.0.1\nservice.rest.port = {ServiceInstance.FreePort()}",
+            Path.Combine(ServiceInstance.NewFolder(), "caddepot"));
+
+        var initializer = new GTSyncInitializer();
+        ServiceInstance.WaitFor(() => InProcess.Log.Contains("Could not schedule job Syncer.Main"), "the scheduling error", 20);
+        initializer.Stop();
+        Assert.Contains("Repeat Interval cannot be zero", InProcess.Log);
+    }
+
+    [Fact]
+    public void PathsBelowARootEndingInASeparatorKeepTheirFirstCharacter()
+    {
+        Assert.Equal(Path.Combine("env1", "a.txt"), new GTFileSystemHandler(null).GetRelative("/env1/a.txt", "/"));
+        Assert.Equal(Path.Combine("env1", "a.txt"), new GTFileSystemHandler(null).GetRelative("/depot/env1/a.txt", "/depot"));
+    }
 }

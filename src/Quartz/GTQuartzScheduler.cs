@@ -13,15 +13,16 @@ public class GTQuartzScheduler
 {
     public const string SatShare = "SatShare";
 
+    private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
+
     private static readonly GTQuartzScheduler Instance = new();
 
     private IScheduler _scheduler = null!;
 
     private GTQuartzScheduler()
     {
-        // The start is not awaited, so a call made right after construction can find the scheduler
-        // field still null until the factory returns.
-        StartSchedulerAsync().ConfigureAwait(false);
+        // Waited for, so the scheduler is there for the first call made right after construction.
+        StartSchedulerAsync().GetAwaiter().GetResult();
     }
 
     public static GTQuartzScheduler GetInstance() => Instance;
@@ -30,8 +31,7 @@ public class GTQuartzScheduler
     {
         try
         {
-            // Any failure here, including a duplicate job key, is swallowed, so the caller cannot
-            // tell whether the job was scheduled at all.
+            // Any failure here, including a duplicate job key, is logged; the caller goes on.
             await _scheduler.ScheduleJob(job, trigger).ConfigureAwait(true);
             if (triggerJob)
             {
@@ -39,16 +39,16 @@ public class GTQuartzScheduler
                 await TriggerJobAsync(job.Key.Name, job.Key.Group).ConfigureAwait(true);
             }
         }
-        catch
+        catch (Exception e)
         {
-            // ignore
+            Logger.Error("Could not schedule job {0}. \nError: {1}", job.Key, e);
         }
     }
 
     public void StopJob(JobKey jobKey)
     {
-        // The returned task is not awaited, so the job may still exist when this method returns.
-        _scheduler.DeleteJob(jobKey);
+        // Waited for, so the job cannot fire again once this method returns.
+        _scheduler.DeleteJob(jobKey).GetAwaiter().GetResult();
     }
 
     internal Task PauseJobAsync(string jobName, string jobGroup)

@@ -45,7 +45,14 @@ namespace service.Sync
                 GTQuartzScheduler.GetInstance().StartJobAsync(Job, Trigger, true).ConfigureAwait(false);
 
                 _waitEvent = new ManualResetEvent(false);
-                _waitEvent.WaitOne();
+                try
+                {
+                    _waitEvent.WaitOne();
+                }
+                catch (ThreadInterruptedException)
+                {
+                    // Dispose and Stop interrupt the wait; the thread then just ends.
+                }
             });
 
             _thread.Start();

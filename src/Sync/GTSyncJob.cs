@@ -73,7 +73,7 @@ namespace service.Sync
 
                 if (!GTGlobals.Config["service.environment.whitelist"].IsEmpty())
                 {
-                    var envWhitelist = GTGlobals.Config["service.environment.whitelist"].Split(',');
+                    var envWhitelist = GTGlobals.Config["service.environment.whitelist"].Split(',', StringSplitOptions.TrimEntries);
                     // With a whitelist, remote environments not on it are also deleted and
                     // skipped.
                     toDelete.AddRange(remoteDirectories.Except(envWhitelist, StringComparer.OrdinalIgnoreCase));
@@ -81,7 +81,7 @@ namespace service.Sync
 
                 var environmentNames = remoteDirectories.Except(toDelete, StringComparer.OrdinalIgnoreCase).ToList();
                 // One count per environment; each GTSyncer signals once when done.
-                var waitHandle = new CountdownEvent(environmentNames.Count());
+                using var waitHandle = new CountdownEvent(environmentNames.Count());
 
                 // Stale environments are deleted before the new syncs start.
                 await DeleteOldEnvironments(dest, toDelete).ConfigureAwait(false);

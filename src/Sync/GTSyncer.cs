@@ -13,6 +13,7 @@ namespace service.Sync
         private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
         private readonly string _name;
         private readonly bool _needsLicense;
+        private readonly bool _registered;
         private readonly IGTSyncWorker _syncWorker;
 
         private bool _cadDepotChanged;
@@ -27,6 +28,7 @@ namespace service.Sync
             }
 
             GTGlobals.EnvironmentsAtSync.Add(environment);
+            _registered = true;
             _needsLicense = needsLicense;
             _syncWorker = worker;
             _name = GTServiceConfig.ComputerName;
@@ -80,7 +82,11 @@ namespace service.Sync
                     Logger.Error("No valid license found on server {0}", GTGlobals.Config["service.lic.server"]);
                     Logger.Error("Synchronization disabled!");
                     info.SendShutdownInfo();
-                    GTGlobals.EnvironmentsAtSync.Remove(environment);
+                    if (_registered)
+                    {
+                        GTGlobals.EnvironmentsAtSync.Remove(environment);
+                    }
+
                     waitHandle.Signal();
                     return;
                 }
@@ -125,9 +131,13 @@ namespace service.Sync
             }
             finally
             {
-                // The finally block releases the environment and signals waitHandle even after an
-                // error, so GTSyncJob's Wait cannot hang on it.
-                GTGlobals.EnvironmentsAtSync.Remove(environment);
+                // The finally block releases the environment this syncer registered and signals
+                // waitHandle even after an error, so GTSyncJob's Wait cannot hang on it.
+                if (_registered)
+                {
+                    GTGlobals.EnvironmentsAtSync.Remove(environment);
+                }
+
                 syncWatch.Stop();
                 Logger.Info("Synchronization of {0} took : {1}", System.IO.Path.GetFileName(environment), syncWatch.Elapsed);
                 waitHandle.Signal();

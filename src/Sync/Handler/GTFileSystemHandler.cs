@@ -169,8 +169,9 @@ public class GTFileSystemHandler : GTAbstractHandler
                 new GTFileInfo(new FileInfo(Path.Combine(sourceFolder, "gts_filetree_structure.zip"))));
             return ZipToMetaData(destFile);
         }
-        catch
+        catch (Exception e)
         {
+            Logger.Debug(e);
             return null;
         }
     }
@@ -182,9 +183,9 @@ public class GTFileSystemHandler : GTAbstractHandler
 
     public override string GetRelative(string fullName, string sourceRoot)
     {
-        // The +1 drops the separator after the root, for example ("C:\r\a.txt", "C:\r") gives
-        // "a.txt".
-        return fullName.Substring(sourceRoot.Length + 1);
+        // The separator after the root is dropped, so ("C:\r\a.txt", "C:\r") and ("C:\a.txt", "C:\")
+        // both give "a.txt".
+        return fullName.Substring(sourceRoot.Length).TrimStart('\\', '/');
     }
 
     public override IEnumerable<string> GetShareEnvs(string path)

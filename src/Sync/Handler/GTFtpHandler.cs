@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using FluentFTP;
+using FluentFTP.Exceptions;
 using service.Sync.Worker;
 using service.Utils;
 
@@ -31,7 +32,18 @@ public class GTFtpHandler : GTAbstractHandler
     public override void DeleteFolder(string folder, bool recursive = false)
     {
         using FtpClient conn = CreateFtpClient(folder);
-        conn.DeleteDirectory(RemotePath(folder));
+        if (recursive)
+        {
+            conn.DeleteDirectory(RemotePath(folder));
+            return;
+        }
+
+        // RMD removes the folder only when it is empty, as Directory.Delete does without recursion.
+        var reply = conn.Execute("RMD " + RemotePath(folder));
+        if (!reply.Success)
+        {
+            throw new FtpCommandException(reply);
+        }
     }
 
     public override bool DirExists(string path)
@@ -89,13 +101,10 @@ public class GTFtpHandler : GTAbstractHandler
     {
         using FtpClient conn = CreateFtpClient(destination);
 
-        // Reads the whole source into memory; this needs a seekable stream with a known Length. A
-        // single Read call may return fewer bytes than asked for.
-        byte[] buffer = new byte[reader.Length];
-        reader.Read(buffer, 0, buffer.Length);
+        // The client reads the source to its end, however many reads that takes, so any stream
+        // will do.
+        conn.UploadStream(reader, RemotePath(destination));
         reader.Close();
-
-        conn.UploadBytes(buffer, RemotePath(destination));
     }
 
     private static FtpClient CreateFtpClient(string path)

@@ -197,6 +197,8 @@ namespace service.Sync.Worker
         private void ResetLists()
         {
             _toCopy = new ConcurrentDictionary<GTFileInfo, string>();
+            _filesToCopy = 0;
+            _sizeToCopy = 0;
             DestinationHandler.Clear();
             SourceHandler.Clear();
         }
@@ -223,8 +225,11 @@ namespace service.Sync.Worker
 
                 var clIp = DestinationHandler.Combine(destRootDir, SourceHandler.GetRelative(fi.FullName, sourceRoot));
 
-                // The shared flag is written from parallel threads.
-                cadDepotChanged = CheckForChanges(fi, clIp, waitEvent) || cadDepotChanged;
+                // The shared flag is written from parallel threads, and only ever set to true.
+                if (CheckForChanges(fi, clIp, waitEvent))
+                {
+                    cadDepotChanged = true;
+                }
             });
 
             // Totals are reported after the parallel search, once all counts are in.
