@@ -20,6 +20,9 @@ public class WatcherTests
         main.Start();
         var written = "Written " + Path.Combine(env, "gts_filetree_structure.zip");
         main.WaitForLog(written);
+        // The environment's file system watcher is set up just after its tree is written.
+        main.WaitForLog("Starting file system watcher for " + env);
+        Thread.Sleep(1000);
 
         // Renames and changes update the tree in place; creations and deletions rebuild it.
         File.Move(Path.Combine(env, "old.txt"), Path.Combine(env, "renamed.txt"));
