@@ -78,14 +78,12 @@ public abstract class GTAbstractSyncHandler<H> where H : IGTSyncHandler
 
     public string Combine(params string[] folders)
     {
-        H val = Handler;
-        return val.Combine(folders);
+        return Handler.Combine(folders);
     }
 
     public string GetParent(string folder)
     {
-        H val = Handler;
-        return val.GetParent(folder);
+        return Handler.GetParent(folder);
     }
 
     /// <summary>

@@ -17,44 +17,37 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
 
     public void CreateDirectory(string path)
     {
-        H val = Handler;
-        val.CreateDirectory(path);
+        Handler.CreateDirectory(path);
     }
 
     public void DeleteFile(string path)
     {
-        H val = Handler;
-        val.DeleteFile(path);
+        Handler.DeleteFile(path);
     }
 
     public void DeleteFolder(string folder, bool recursive = false)
     {
-        H val = Handler;
-        val.DeleteFolder(folder, recursive);
+        Handler.DeleteFolder(folder, recursive);
     }
 
     public bool DirExists(string path)
     {
-        H val = Handler;
-        return val.DirExists(path);
+        return Handler.DirExists(path);
     }
 
     public bool FileExists(string path)
     {
-        H val = Handler;
-        return val.FileExists(path);
+        return Handler.FileExists(path);
     }
 
     public void MoveDirectory(string oldPath, string newPath)
     {
-        H val = Handler;
-        val.MoveDirectory(oldPath, newPath);
+        Handler.MoveDirectory(oldPath, newPath);
     }
 
     public void SetTimeAndSecurityContext(string destinationFile, GTFileInfo key)
     {
-        H val = Handler;
-        val.SetTimeAndSecurityContext(destinationFile, key);
+        Handler.SetTimeAndSecurityContext(destinationFile, key);
     }
 
     /// <summary>
@@ -75,20 +68,17 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
 
     public IEnumerable<string> GetShareEnvs(string path)
     {
-        H val = Handler;
-        return val.GetShareEnvs(path);
+        return Handler.GetShareEnvs(path);
     }
 
     public Dictionary<string, GTSyncInformation> GetSyncEnvInfo(string path)
     {
-        H val = Handler;
-        return val.GetSyncEnvInfo(path);
+        return Handler.GetSyncEnvInfo(path);
     }
 
     public void WriteFile(Stream reader, string destination)
     {
-        H val = Handler;
-        val.WriteFile(reader, destination);
+        Handler.WriteFile(reader, destination);
     }
 
     private void CreateNewFolders(IEnumerable<string> sourceFolders)

@@ -13,62 +13,52 @@ public class GTSyncSourceHandler<H> : GTAbstractSyncHandler<H>, IGTSyncReadHandl
 
     public long CountFiles(string dirName)
     {
-        H val = Handler;
-        return val.CountFiles(dirName);
+        return Handler.CountFiles(dirName);
     }
 
     public long CountFolders(string dirName)
     {
-        H val = Handler;
-        return val.CountFolders(dirName);
+        return Handler.CountFolders(dirName);
     }
 
     public long DirSize(string dirName)
     {
-        H val = Handler;
-        return val.DirSize(dirName);
+        return Handler.DirSize(dirName);
     }
 
     public bool FileExists(string path)
     {
-        H val = Handler;
-        return val.FileExists(path);
+        return Handler.FileExists(path);
     }
 
     public string GenerateSourceFolderPath(string source, string sf)
     {
-        H val = Handler;
-        return val.GenerateSourceFolderPath(source, sf);
+        return Handler.GenerateSourceFolderPath(source, sf);
     }
 
     public IEnumerable<string> GetEnvironmentNames(string source, string destination)
     {
-        H val = Handler;
-        return val.GetEnvironmentNames(source, destination);
+        return Handler.GetEnvironmentNames(source, destination);
     }
 
     public string GetEnvVersion(string env)
     {
-        H val = Handler;
-        return val.GetEnvVersion(env);
+        return Handler.GetEnvVersion(env);
     }
 
     public Stream GetFileReader(string file)
     {
-        H val = Handler;
-        return val.GetFileReader(file);
+        return Handler.GetFileReader(file);
     }
 
     public string GetRelative(string fullName, string sourceRoot)
     {
-        H val = Handler;
-        return val.GetRelative(fullName, sourceRoot);
+        return Handler.GetRelative(fullName, sourceRoot);
     }
 
     public GTMetaData GetMetaData(string env)
     {
-        H val = Handler;
-        return val.GetMetaData(FolderPath, env);
+        return Handler.GetMetaData(FolderPath, env);
     }
 
     /// <summary>
