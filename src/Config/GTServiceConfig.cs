@@ -256,10 +256,7 @@ namespace service.Config
                     fir.Append(ver[i]);
             }
 
-            ver = fir.ToString();
-
-            string[] ret = [ver, sec.ToString()];
-            return ret;
+            return [fir.ToString(), sec.ToString()];
         }
 
         private bool CheckConfigs()
@@ -339,8 +336,7 @@ namespace service.Config
             if (this[ServiceSyncUser].IsEmpty() ||
                 this[ServiceSyncPassword].IsEmpty()) return true;
 
-            var check = Credentials();
-            return check;
+            return Credentials();
         }
 
         private bool Credentials()
@@ -406,9 +402,9 @@ namespace service.Config
             if (this[ServiceSyncHandler] == FileSync &&
                 Path.IsPathFullyQualified(this[ServiceSyncSource]!)
                 || this[ServiceSyncHandler] == FtpSync &&
-                this[ServiceSyncSource].StartsWith($"{FtpSync}")
+                this[ServiceSyncSource].StartsWith(FtpSync)
                 || this[ServiceSyncHandler] == HttpSync &&
-                this[ServiceSyncSource].StartsWith($"{HttpSync}")
+                this[ServiceSyncSource].StartsWith(HttpSync)
                )
             {
                 return true;
@@ -441,9 +437,7 @@ namespace service.Config
             try
             {
                 ReadConfig(cfgPath);
-                var configOk = CheckConfigs();
-                
-                return configOk;
+                return CheckConfigs();
             }
             catch (Exception e)
             {

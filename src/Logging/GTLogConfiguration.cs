@@ -82,8 +82,6 @@ public static class GTLogConfiguration
         // Retries a failed write up to five times, 100 ms apart, before the entry is dropped.
         var retryFileLogger = new RetryingTargetWrapper($"{name}Retry", fileLogger, 5, 100);
 
-        var asyncWrapper = new AsyncTargetWrapper($"{name}AsyncWrapper", retryFileLogger);
-
-        return asyncWrapper;
+        return new AsyncTargetWrapper($"{name}AsyncWrapper", retryFileLogger);
     }
 }

@@ -22,8 +22,7 @@ namespace service.Update
         public static void RestartThread()
         {
             UpdateIsRunning = true;
-            var environmentCurrentDirectory = System.Environment.CurrentDirectory;
-            var filename = Path.Combine(environmentCurrentDirectory, "GTSUpdater.exe");
+            var filename = Path.Combine(System.Environment.CurrentDirectory, "GTSUpdater.exe");
             var start = new ProcessStartInfo(filename)
             {
                 CreateNoWindow = true,
@@ -49,8 +48,7 @@ namespace service.Update
                 return;
             }
             var waitHandle = new System.Threading.CountdownEvent(1);
-            var action = (System.Action)UpdateService;
-            var gtSyncer = new GTSyncer((string)GTGlobals.Config["service.update.source"], System.AppDomain.CurrentDomain.BaseDirectory, worker, waitHandle, action, false, true);
+            _ = new GTSyncer(GTGlobals.Config["service.update.source"], System.AppDomain.CurrentDomain.BaseDirectory, worker, waitHandle, UpdateService, false, true);
             // The syncer signals this handle in its finally block, so the wait also ends after
             // errors.
             waitHandle.Wait();

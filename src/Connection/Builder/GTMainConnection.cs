@@ -24,8 +24,7 @@ public partial class GTMainConnection : GTServiceConnection
     {
         Logger.Info("Start service, URL: {0}", url);
         
-        var rgx = Rgx();
-        if (!rgx.IsMatch(url)) return;
+        if (!Rgx().IsMatch(url)) return;
 
         var arguments = $" \\\\{url} start \"GENIUS TOOLS Starter Service\"";
         var info = new ProcessStartInfo

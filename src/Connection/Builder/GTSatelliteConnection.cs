@@ -21,8 +21,7 @@ public class GTSatelliteConnection : GTServiceConnection
 
     private void OnDelete(string name)
     {
-        var comparison = StringComparison.OrdinalIgnoreCase;
-        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, StringComparison.OrdinalIgnoreCase)) return;
 
         Logger.Info("delete {0}", name);
         var cmd = Path.Combine(Environment.CurrentDirectory, "deleteService.cmd");
@@ -47,8 +46,7 @@ public class GTSatelliteConnection : GTServiceConnection
 
     private void OnSyncSat(string name)
     {
-        var comparison = StringComparison.OrdinalIgnoreCase;
-        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, StringComparison.OrdinalIgnoreCase)) return;
 
         Logger.Info("sync satellite {0}", name);
         

@@ -20,8 +20,7 @@ public class GTServiceConnection : GTAbstractConnection
     
     protected static void OnRestart(string name)
     {
-        var comparison = StringComparison.OrdinalIgnoreCase;
-        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, StringComparison.OrdinalIgnoreCase)) return;
         
         Logger.Info("restart {0}", name);
 
@@ -31,8 +30,7 @@ public class GTServiceConnection : GTAbstractConnection
     
     protected static void OnStop(string name)
     {
-        var comparison = StringComparison.OrdinalIgnoreCase;
-        if (!string.Equals(GTServiceConfig.ComputerName, name, comparison)) return;
+        if (!string.Equals(GTServiceConfig.ComputerName, name, StringComparison.OrdinalIgnoreCase)) return;
 
         Logger.Info("stop {0}", name);
         

@@ -133,8 +133,7 @@ public abstract class GTAbstractHandler : IGTSyncHandler
 
     protected static IEnumerable<string> ZipToCadDepotList(string zipFile)
     {
-        string result = ReadZipFile(zipFile);
-        return JsonConvert.DeserializeObject<List<string>>(result);
+        return JsonConvert.DeserializeObject<List<string>>(ReadZipFile(zipFile));
     }
 
     /// <summary>
@@ -144,8 +143,7 @@ public abstract class GTAbstractHandler : IGTSyncHandler
     {
         try
         {
-            string text = ReadZipFile(zipFile);
-            return JsonConvert.DeserializeObject<GTMetaData>(text);
+            return JsonConvert.DeserializeObject<GTMetaData>(ReadZipFile(zipFile));
         }
         catch
         {
@@ -192,8 +190,7 @@ public abstract class GTAbstractHandler : IGTSyncHandler
     private static string ReadZipFile(string zipFile)
     {
         using ZipArchive zipArchive = ZipFile.Open(zipFile, ZipArchiveMode.Read);
-        ZipArchiveEntry it = zipArchive.Entries.First();
-        using Stream stream = it.Open();
+        using Stream stream = zipArchive.Entries.First().Open();
         using StreamReader streamReader = new StreamReader(stream);
 
         return streamReader.ReadToEnd();
