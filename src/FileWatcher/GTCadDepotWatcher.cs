@@ -51,7 +51,7 @@ public class GTCadDepotWatcher : IDisposable
             _fileWatcher.Changed += CreateNew;
             _fileWatcher.Deleted += StopWatcher;
             _fileWatcher.Renamed += RenameWatcher;
-            _ = CadDepotWaitEvent.WaitOne(-1);
+            _ = CadDepotWaitEvent.WaitOne(Timeout.Infinite);
             Logger.Info("Stopping FileWatchers for {0}", cadDepot);
             CleanUp();
         });

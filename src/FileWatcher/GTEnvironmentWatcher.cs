@@ -45,7 +45,7 @@ public class GTEnvironmentWatcher : IDisposable
         {
             Logger.Info("Starting watcher thread for {0}", dir);
             _fileEventHandler = new GTFileEventHandler(dir);
-            _ = ResetEvent.WaitOne(-1);
+            _ = ResetEvent.WaitOne(Timeout.Infinite);
             Logger.Info("Stopped watcher thread for {0}", dir);
         });
         _t.Start();

@@ -46,7 +46,7 @@ public class GTFileWatcherController : IDisposable
             _cadDepotEventHandler = new GTCadDepotWatcher(GTGlobals.CadDepot);
             //Start without waiting
             _fileEventHandler = new GTFileEventHandler(AppDomain.CurrentDomain.BaseDirectory);
-            _ = _waitingEvent.WaitOne(-1);
+            _ = _waitingEvent.WaitOne(Timeout.Infinite);
             Logger.Info("Controller thread stopped");
         });
         _controllerThread.Start();

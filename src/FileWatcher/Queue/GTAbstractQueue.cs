@@ -195,7 +195,7 @@ public abstract class GTAbstractQueue : IDisposable
             SignalEvent = new ManualResetEvent(false);
             if (FileEventQueue.IsEmpty)
             {
-                _ = SignalEvent.WaitOne(-1);
+                _ = SignalEvent.WaitOne(Timeout.Infinite);
             }
 
             // Checked again after waking, because StopThread sets the flag and then signals.
