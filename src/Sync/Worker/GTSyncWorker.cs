@@ -8,7 +8,6 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using service.Extensions;
-using IParallelLoopState = System.Threading.Tasks.ParallelLoopState;
 
 namespace service.Sync.Worker
 {
