@@ -274,7 +274,7 @@ namespace service
             }
         }
 
-        private static void GetSatelliteInfo()
+        private static void SendSatelliteStatus()
         {
             var s = new GTSatelliteInformation()
                     {
@@ -283,7 +283,7 @@ namespace service
             s.SendStatusAsync();
         }
 
-        private static void GetSatelliteInfo(GTShareConfig share)
+        private static void SendSatelliteStatus(GTShareConfig share)
         {
             var s = new GTSatelliteInformation(share)
                     {
@@ -389,7 +389,7 @@ namespace service
             foreach (var share in GTGlobals.SatelliteShares)
             {
                 Logger.Info("Found satellite share {0}, path: {1}, handled via {2}", share["service.share.name"], share["service.satellite.share"], share["service.share.handler"]);
-                GetSatelliteInfo(share);
+                SendSatelliteStatus(share);
 
                 if (!share["service.environment.whitelist"].IsEmpty())
                 {
@@ -406,7 +406,7 @@ namespace service
 
         private void StartSatellite()
         {
-            GetSatelliteInfo();
+            SendSatelliteStatus();
             this._syncInitializer = new GTSyncInitializer();
         }
     }

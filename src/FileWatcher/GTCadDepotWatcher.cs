@@ -122,11 +122,11 @@ public class GTCadDepotWatcher : IDisposable
     /// <summary>
     ///     Start a new watcher
     /// </summary>
-    /// <param name="p"></param>
-    private void CreateEnvironmentWatcher(string p)
+    /// <param name="dir"></param>
+    private void CreateEnvironmentWatcher(string dir)
     {
-        Logger.Info("Starting file watcher for directory {0}", p);
-        _ = _watchers.TryAdd(p, new GTEnvironmentWatcher(p));
+        Logger.Info("Starting file watcher for directory {0}", dir);
+        _ = _watchers.TryAdd(dir, new GTEnvironmentWatcher(dir));
     }
 
     /// <summary>

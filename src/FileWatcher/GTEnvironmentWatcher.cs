@@ -18,7 +18,7 @@ public class GTEnvironmentWatcher : IDisposable
     /// <summary>
     ///     The watcher thread
     /// </summary>
-    private readonly Thread _t;
+    private readonly Thread _watcherThread;
 
     /// <summary>
     ///     The <see cref="GTFileEventHandler" /> containing the actual FileSystemWatcher
@@ -31,8 +31,8 @@ public class GTEnvironmentWatcher : IDisposable
     /// <param name="dir"></param>
     public GTEnvironmentWatcher(string dir)
     {
-        // With an invalid configuration no thread is started and _t stays null; Stop then fails on
-        // Join and the failure is swallowed.
+        // With an invalid configuration no thread is started and _watcherThread stays null; Stop
+        // then fails on Join and the failure is swallowed.
         if (!GTGlobals.Config.ConfRight)
         {
             Logger.Error("The configuration file is not filled properly");
@@ -41,14 +41,14 @@ public class GTEnvironmentWatcher : IDisposable
 
         // The handler is created on its own thread, which then only blocks until ResetEvent is
         // set.
-        _t = new Thread(() =>
+        _watcherThread = new Thread(() =>
         {
             Logger.Info("Starting watcher thread for {0}", dir);
             _fileEventHandler = new GTFileEventHandler(dir);
             _ = ResetEvent.WaitOne(Timeout.Infinite);
             Logger.Info("Stopped watcher thread for {0}", dir);
         });
-        _t.Start();
+        _watcherThread.Start();
     }
 
     /// <summary>
@@ -81,7 +81,7 @@ public class GTEnvironmentWatcher : IDisposable
             _ = ResetEvent.Set();
             // Waits for the thread, which ends once it has created the handler, so a handler
             // still being created is stopped too.
-            _t.Join();
+            _watcherThread.Join();
             _fileEventHandler?.Stop();
         }
         catch

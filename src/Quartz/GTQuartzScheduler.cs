@@ -76,8 +76,8 @@ public class GTQuartzScheduler
             var jobKeys = await _scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupContains(SatShare)).ConfigureAwait(true);
             // First throws when no job has this name (case ignored); the catch below turns that
             // into a silent no-op.
-            var test = jobKeys.First((x) => string.Equals(x.Name, satName, StringComparison.OrdinalIgnoreCase));
-            await _scheduler.TriggerJob(test).ConfigureAwait(true);
+            var jobKey = jobKeys.First((x) => string.Equals(x.Name, satName, StringComparison.OrdinalIgnoreCase));
+            await _scheduler.TriggerJob(jobKey).ConfigureAwait(true);
         }
         catch
         {

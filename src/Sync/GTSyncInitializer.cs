@@ -25,10 +25,10 @@ namespace service.Sync
         {
             _thread = new Thread(() =>
             {
-                var hasSearchAttribute = GTGlobals.Config.TryGetValue("service.sync.interval", out var interval);
+                var hasSyncInterval = GTGlobals.Config.TryGetValue("service.sync.interval", out var interval);
                 // Without a configured interval, syncs run every 60 minutes; a non-numeric value
                 // throws inside the thread.
-                var searchInterval = hasSearchAttribute ? int.Parse(interval) : 60;
+                var syncInterval = hasSyncInterval ? int.Parse(interval) : 60;
 
                 JobKey = new JobKey("Main", "Syncer");
 
@@ -38,7 +38,7 @@ namespace service.Sync
 
                 Trigger = TriggerBuilder.Create()
                     .WithIdentity(new TriggerKey("Main", "Syncer"))
-                    .WithSimpleSchedule(s => { s.WithIntervalInMinutes(searchInterval).RepeatForever(); })
+                    .WithSimpleSchedule(s => { s.WithIntervalInMinutes(syncInterval).RepeatForever(); })
                     .StartNow()
                     .Build();
 

@@ -24,7 +24,7 @@ public partial class GTMainConnection : GTServiceConnection
     {
         Logger.Info("Start service, URL: {0}", url);
         
-        if (!Rgx().IsMatch(url)) return;
+        if (!MachineNameRegex().IsMatch(url)) return;
 
         var arguments = $" \\\\{url} start \"GENIUS TOOLS Starter Service\"";
         var info = new ProcessStartInfo
@@ -55,5 +55,5 @@ public partial class GTMainConnection : GTServiceConnection
 
     // language=regex
     [GeneratedRegex("^[a-zA-Z0-9]+$")]
-    private static partial Regex Rgx();
+    private static partial Regex MachineNameRegex();
 }

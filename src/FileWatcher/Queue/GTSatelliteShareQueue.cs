@@ -36,7 +36,7 @@ namespace service.FileWatcher.Queue
 
             DoSyncEnv();
 
-            int interval = GTGlobals.Config.TryGetValue("share.sync.interval", out var verInterval) ? int.Parse(verInterval) : 8 * 60;
+            int interval = GTGlobals.Config.TryGetValue("share.sync.interval", out var configuredInterval) ? int.Parse(configuredInterval) : 8 * 60;
             var jobKey = new JobKey(share["service.share.name"], "SatShare");
 
             var job = JobBuilder.Create<GTSatelliteSyncJob>()

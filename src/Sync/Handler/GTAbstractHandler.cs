@@ -86,9 +86,9 @@ public abstract class GTAbstractHandler : IGTSyncHandler
         }
     }
 
-    public virtual string GenerateSourceFolderPath(string source, string sf)
+    public virtual string GenerateSourceFolderPath(string source, string environmentName)
     {
-        return Combine(source, sf);
+        return Combine(source, environmentName);
     }
 
     public virtual string GetEnvVersion(string env)
@@ -156,9 +156,9 @@ public abstract class GTAbstractHandler : IGTSyncHandler
     /// </summary>
     public virtual IEnumerable<string> GetEnvironmentNames(string source, string destination)
     {
-        string text = Combine(source, "gts_caddepot_structure.zip");
+        string structureZip = Combine(source, "gts_caddepot_structure.zip");
 
-        CopyFromWeb(text, Path.Combine(destination, "gts_caddepot_structure.zip"));
+        CopyFromWeb(structureZip, Path.Combine(destination, "gts_caddepot_structure.zip"));
 
         return ZipToCadDepotList(Path.Combine(destination, "gts_caddepot_structure.zip"));
     }

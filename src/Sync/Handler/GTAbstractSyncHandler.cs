@@ -46,22 +46,22 @@ public abstract class GTAbstractSyncHandler<H> where H : IGTSyncHandler
         // source and destination sets by plain string equality.
         Directories.Add(path.Replace(root, string.Empty).Trim('/').Trim('\\'));
 
-        foreach (GTMetaData metaData2 in metaData.Data)
+        foreach (GTMetaData child in metaData.Data)
         {
             // Entries with a ".." segment are skipped so that no path can reach outside the root.
-            if (HasParentSegment(metaData2.Name))
+            if (HasParentSegment(child.Name))
             {
-                Logger.Warn("Skipping entry {0} below {1}", metaData2.Name, path);
+                Logger.Warn("Skipping entry {0} below {1}", child.Name, path);
                 continue;
             }
 
-            if (metaData2.Type == GTPathType.File)
+            if (child.Type == GTPathType.File)
             {
-                Files.Add(new GTFileInfo(metaData2, root, Combine));
+                Files.Add(new GTFileInfo(child, root, Combine));
                 continue;
             }
 
-            GetAllFilesAndFolders(metaData2, path, root);
+            GetAllFilesAndFolders(child, path, root);
         }
     }
 

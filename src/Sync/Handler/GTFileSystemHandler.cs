@@ -101,9 +101,9 @@ public class GTFileSystemHandler : GTAbstractHandler
                 Directory.Delete(folder, recursive);
             }
         }
-        catch (Exception value)
+        catch (Exception ex)
         {
-            Logger.Error("Could not delete {0}. \nError: {1}", folder, value);
+            Logger.Error("Could not delete {0}. \nError: {1}", folder, ex);
         }
     }
 
@@ -122,9 +122,9 @@ public class GTFileSystemHandler : GTAbstractHandler
         return File.Exists(path);
     }
 
-    public override string GenerateSourceFolderPath(string source, string sf)
+    public override string GenerateSourceFolderPath(string source, string environmentName)
     {
-        return Path.Combine(source, sf);
+        return Path.Combine(source, environmentName);
     }
 
     public override IEnumerable<string> GetEnvironmentNames(string source, string destination)

@@ -92,11 +92,11 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
         }
 
         Logger.Info("Found {0} new folders", list.Count());
-        foreach (var text in list.Select(
+        foreach (var folder in list.Select(
                      newFolder => Combine(GetRoot(), newFolder.TrimStart('\\', '/'))))
         {
-            Logger.Info("Creating folder {0}", text);
-            CreateDirectory(text);
+            Logger.Info("Creating folder {0}", folder);
+            CreateDirectory(folder);
         }
     }
 
@@ -135,7 +135,7 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
         }
 
         Logger.Info("Found {0} deleted file(s)", list.Count());
-        foreach (var text in
+        foreach (var file in
                  list.Select(deletedFile => Combine(root, deletedFile.TrimStart('\\', '/'))))
         {
             Thread.Sleep(1);
@@ -143,22 +143,22 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
             {
                 // The cached metadata zip lives only at the destination and must survive every
                 // sync.
-                if (text.EndsWith("gts_filetree_structure.zip"))
+                if (file.EndsWith("gts_filetree_structure.zip"))
                     continue;
 
                 // The update logs, restart script and pending service update are still deleted,
                 // but removing them alone does not count as a change.
-                if (!text.EndsWith("gts_update.log") && !text.EndsWith("gts_update.0.log") &&
-                    !text.EndsWith("gts_update.1.log") && !text.EndsWith("restart.bat") && !text.EndsWith("gts_service_update.exe"))
+                if (!file.EndsWith("gts_update.log") && !file.EndsWith("gts_update.0.log") &&
+                    !file.EndsWith("gts_update.1.log") && !file.EndsWith("restart.bat") && !file.EndsWith("gts_service_update.exe"))
                     result = true;
 
-                Logger.Info("Deleting file {0}", text);
-                DeleteFile(text);
+                Logger.Info("Deleting file {0}", file);
+                DeleteFile(file);
             }
-            catch (Exception ex2)
+            catch (Exception ex)
             {
-                Logger.Error("Can not delete file {0}", text);
-                Logger.Debug(ex2);
+                Logger.Error("Can not delete file {0}", file);
+                Logger.Debug(ex);
             }
         }
 
@@ -178,15 +178,15 @@ public class GTSyncDestinationHandler<H> : GTAbstractSyncHandler<H>, IGTSyncWrit
         }
 
         Logger.Info("Found {0} deleted folder(s)", list.Count());
-        foreach (var text in list.Select(
+        foreach (var folder in list.Select(
                      deletedFolder => Combine(GetRoot(), deletedFolder.TrimStart('\\', '/'))))
         {
             Thread.Sleep(1);
             result = true;
             try
             {
-                Logger.Info("Deleting folder {0}", text);
-                DeleteFolder(text, true);
+                Logger.Info("Deleting folder {0}", folder);
+                DeleteFolder(folder, true);
             }
             catch
             {

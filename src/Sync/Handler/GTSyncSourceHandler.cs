@@ -31,9 +31,9 @@ public class GTSyncSourceHandler<H> : GTAbstractSyncHandler<H>, IGTSyncReadHandl
         return Handler.FileExists(path);
     }
 
-    public string GenerateSourceFolderPath(string source, string sf)
+    public string GenerateSourceFolderPath(string source, string environmentName)
     {
-        return Handler.GenerateSourceFolderPath(source, sf);
+        return Handler.GenerateSourceFolderPath(source, environmentName);
     }
 
     public IEnumerable<string> GetEnvironmentNames(string source, string destination)

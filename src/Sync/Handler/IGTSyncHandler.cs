@@ -32,7 +32,7 @@ public interface IGTSyncHandler
     bool FileExists(string path);
 
     string GenerateSourceFolderPath(string source,
-        string sf);
+        string environmentName);
 
     /// <summary>
     /// Lists environment names to sync from source to destination.

@@ -30,7 +30,7 @@ public interface IGTSyncReadHandler
     bool FileExists(string path);
 
     string GenerateSourceFolderPath(string source,
-        string sf);
+        string environmentName);
 
     IEnumerable<string> GetEnvironmentNames(string      source,
         string      destination);

@@ -222,10 +222,10 @@ namespace service.Sync.Worker
                     return;
                 }
 
-                var clIp = DestinationHandler.Combine(destRootDir, SourceHandler.GetRelative(fi.FullName, sourceRoot));
+                var clientFile = DestinationHandler.Combine(destRootDir, SourceHandler.GetRelative(fi.FullName, sourceRoot));
 
                 // The shared flag is written from parallel threads, and only ever set to true.
-                if (CheckForChanges(fi, clIp, waitEvent))
+                if (CheckForChanges(fi, clientFile, waitEvent))
                 {
                     cadDepotChanged = true;
                 }
