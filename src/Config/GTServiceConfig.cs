@@ -201,10 +201,10 @@ namespace service.Config
 
         /// <summary>
         /// Input layout after Base64 decoding: 32 bytes of salt, then 32 bytes of IV, then the
-        /// ciphertext. The key is derived from the user string with PBKDF2-SHA256 at 1000
+        /// ciphertext. The key is derived from the key text with PBKDF2-SHA256 at 1000
         /// iterations.
         /// </summary>
-        public static string Decrypt(string cipherText, string user)
+        public static string Decrypt(string cipherText, string keyText)
         {
             var fullCipher = Convert.FromBase64String(cipherText);
 
@@ -212,7 +212,7 @@ namespace service.Config
             var iv = fullCipher.Skip(Keysize / 8).Take(Keysize / 8).ToArray();
             var cipher = fullCipher.Skip(Keysize * 2 / 8).Take(fullCipher.Length - Keysize * 2 / 8).ToArray();
 
-            using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(user, salt, DerivationIterations, HashAlgorithmName.SHA256))
+            using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(keyText, salt, DerivationIterations, HashAlgorithmName.SHA256))
             {
                 var key = rfc2898DeriveBytes.GetBytes(Keysize / 8);
 
@@ -229,34 +229,34 @@ namespace service.Config
         /// Odd positions below n go to the second string, everything else to the first. Example:
         /// "abcdef" gives "ace" and "bdf".
         /// </summary>
-        private static string[] Ascend(string ver)
+        private static string[] SplitCipherAndKey(string value)
         {
-            var cha = 0;
-            foreach (var not in (from @not in ver
-                where @not != '+' &&
-                      (@not < '/' || @not > '9') &&
-                      @not != '=' &&
-                      (@not < 'A' || @not > 'Z') &&
-                      (@not < 'a' || @not > 'z')
-                select @not))
+            var removed = 0;
+            foreach (var c in (from c in value
+                where c != '+' &&
+                      (c < '/' || c > '9') &&
+                      c != '=' &&
+                      (c < 'A' || c > 'Z') &&
+                      (c < 'a' || c > 'z')
+                select c))
             {
-                ver = ver.Replace(not.ToString(), "");
-                cha += 1;
+                value = value.Replace(c.ToString(), "");
+                removed += 1;
             }
 
-            var n = ver.Length - cha;
-            var fir = new StringBuilder();
-            var sec = new StringBuilder();
+            var n = value.Length - removed;
+            var cipherText = new StringBuilder();
+            var keyText = new StringBuilder();
 
-            for (var i = 0; i < ver.Length; i++)
+            for (var i = 0; i < value.Length; i++)
             {
                 if (i % 2 != 0 && i < n)
-                    sec.Append(ver[i]);
+                    keyText.Append(value[i]);
                 else
-                    fir.Append(ver[i]);
+                    cipherText.Append(value[i]);
             }
 
-            return [fir.ToString(), sec.ToString()];
+            return [cipherText.ToString(), keyText.ToString()];
         }
 
         private bool CheckConfigs()
@@ -341,15 +341,15 @@ namespace service.Config
 
         private bool Credentials()
         {
-            // The '-' marks an encoded user. It is not a Base64 character, so Ascend strips it
-            // before decoding.
+            // The '-' marks an encoded user. It is not a Base64 character, so SplitCipherAndKey
+            // strips it before decoding.
             if (this[ServiceSyncUser].Contains('-'))
             {
                 try
                 {
-                    var newTickets = Ascend(this[ServiceSyncUser]);
-                    this[ServiceSyncUser] = DePepper(Decrypt(newTickets[0],
-                        newTickets[1]));
+                    var userParts = SplitCipherAndKey(this[ServiceSyncUser]);
+                    this[ServiceSyncUser] = DePepper(Decrypt(userParts[0],
+                        userParts[1]));
                 }
                 catch (Exception e)
                 {
@@ -363,14 +363,15 @@ namespace service.Config
                 return false;
             }
 
-            // The '!' marks an encoded password and is stripped by Ascend in the same way.
+            // The '!' marks an encoded password and is stripped by SplitCipherAndKey in the same
+            // way.
             if (this[ServiceSyncPassword].Contains('!'))
             {
                 try
                 {
-                    var newManifest = Ascend(this[ServiceSyncPassword]);
-                    this[ServiceSyncPassword] = DePepper(Decrypt(newManifest[0],
-                        newManifest[1]));
+                    var passwordParts = SplitCipherAndKey(this[ServiceSyncPassword]);
+                    this[ServiceSyncPassword] = DePepper(Decrypt(passwordParts[0],
+                        passwordParts[1]));
                 }
                 catch (Exception e)
                 {

@@ -10,7 +10,7 @@ namespace service.Tests.Support;
 /// <summary>
 /// Builds an encrypted settings value in the layout that GTServiceConfig decodes: text peppered (every second
 /// character dropped again by DePepper), Rijndael-256 CBC under a PBKDF2 key, salt and IV in front, and cipher and
-/// key string dealt into one value the way Ascend separates them, with its marker.
+/// key string dealt into one value the way SplitCipherAndKey separates them, with its marker.
 /// </summary>
 public static class Credentials
 {
@@ -19,7 +19,7 @@ public static class Credentials
         var salt = RandomNumberGenerator.GetBytes(32);
         var iv = RandomNumberGenerator.GetBytes(32);
         var peppered = string.Concat(text.Select(c => c + "#"));
-        // The marker is the one character Ascend removes, so the key string is one shorter than the cipher text.
+        // The marker is the one character SplitCipherAndKey removes, so the key string is one shorter than the cipher text.
         var cipherLength = 4 * ((64 + (peppered.Length / 32 + 1) * 32 + 2) / 3);
         var keyText = new string(Enumerable.Range(0, cipherLength - 1).Select(i => (char)('a' + i % 26)).ToArray());
         using var derive = new Rfc2898DeriveBytes(keyText, salt, 1000, HashAlgorithmName.SHA256);
