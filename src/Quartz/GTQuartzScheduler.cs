@@ -96,8 +96,8 @@ public class GTQuartzScheduler
                 { "quartz.serializer.type", "binary" }
             };
 
-            var sf = new StdSchedulerFactory(properties);
-            _scheduler = await sf.GetScheduler().ConfigureAwait(true);
+            var schedulerFactory = new StdSchedulerFactory(properties);
+            _scheduler = await schedulerFactory.GetScheduler().ConfigureAwait(true);
 
             await _scheduler.Start().ConfigureAwait(true);
         }

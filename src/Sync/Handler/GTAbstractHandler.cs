@@ -31,10 +31,10 @@ public abstract class GTAbstractHandler : IGTSyncHandler
     {
         StringBuilder sb = new StringBuilder();
         sb.Append(folders[0].TrimEnd('/'));
-        foreach (string e in folders.Skip(1))
+        foreach (string folder in folders.Skip(1))
         {
             sb.Append('/');
-            sb.Append(e);
+            sb.Append(folder);
         }
         return sb.ToString().Replace("\\", "/");
     }
